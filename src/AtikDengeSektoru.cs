@@ -49,7 +49,7 @@ public sealed class AtikDengeSektoru : ArayuzSektoru
         d.DetayEk("cari", AtdArayuz.CariOzeti);
 
         // ---- Atık kodu (AKK, md.17(b)(1)) ----
-        d.Sanal("atik_kodu", "stok_kg", (k, app) => Atd.Stok(app, atikKodu: k.Id));
+        d.Sanal("atik_kodu", "stok_kg", (k, app) => Atd.Stok(app, k.Id, null));
         d.KaydetOnce("atik_kodu", (k, eski, app, kalemler) => Atd.AtikKoduOnce(k));
         // Hazardous codes are always yellow, whatever their active flag; grey applies only to
         // non-hazardous codes that are inactive.
@@ -74,7 +74,7 @@ public sealed class AtikDengeSektoru : ArayuzSektoru
         d.SatirRengi("depo_alani", (k, app) => k.Ondalik("doluluk") >= 90 ? "kirmizi" : null);
 
         // ---- Tesis atık ürünü ----
-        d.Sanal("urun", "stok_kg", (k, app) => Atd.Stok(app, urunId: k.Id));
+        d.Sanal("urun", "stok_kg", (k, app) => Atd.Stok(app, null, k.Id));
         d.KaydetOnce("urun", (u, eski, app, kalemler) => Atd.UrunOnce(u));
 
         // ---- Tartım: kalem paylaştırma + denge + net stok + mutabakat ----
