@@ -1,6 +1,5 @@
 // Stand-in for the CY framework (CY.Belge): printed documents as one HTML page.
 // Written from the call sites in src/ (see shared/cy-api.md and shared/DESIGN.md); not the original framework.
-using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -10,7 +9,8 @@ namespace CY.Belge;
 public static class BelgeBicim
 {
     /// <summary>Escapes HTML and the markup's `*`, so user text shows as written.</summary>
-    public static string Kacis(string metin) => WebUtility.HtmlEncode(metin ?? string.Empty).Replace("*", "&#42;", StringComparison.Ordinal);
+    public static string Kacis(string metin) => (metin ?? string.Empty).Replace("&", "&amp;", StringComparison.Ordinal).Replace("<", "&lt;", StringComparison.Ordinal)
+        .Replace(">", "&gt;", StringComparison.Ordinal).Replace("\"", "&quot;", StringComparison.Ordinal).Replace("*", "&#42;", StringComparison.Ordinal);
 
     /// <summary>Turns already escaped text with markup into HTML.</summary>
     internal static string Isaretle(string? metin)
