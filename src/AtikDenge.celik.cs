@@ -230,7 +230,7 @@ namespace AtikDenge
                 yigin.Children.Add(CubukSatiri(alan.Metin("kod") + " " + alan.Metin("ad"), oran,
                     oran >= 90 ? "kirmizi" : (oran >= 75 ? "sari" : "yesil"),
                     Tr.SayiKisa(Atd.AlanStokKg(app, alan.Id) / 1000m, 1) + " / " + Tr.SayiKisa(alan.Ondalik("kapasite_ton"), 0) + " t · %" + Tr.SayiKisa(oran, 1),
-                    () => Gezgin.Liste("stok_hareket", new { alan_id = id }), alan.Metin("kod") + " stok hareketlerini aç"));
+                    () => Gezgin.Liste("stok_hareket", new { depo_alani_id = id }), alan.Metin("kod") + " stok hareketlerini aç"));
             }
             return yigin;
         }

@@ -212,7 +212,7 @@ public sealed class AtikDengeSektoru : ArayuzSektoru
         // so the last few periods appear in each group.
         var bas = Atd.GecenAyBasi().AddMonths(-1).ToString("yyyy-MM-dd", Atd.Inv);
         foreach (var grup in new[] { "eksik", "onay", "eslesti" })
-            yield return new EkranSenaryosu("sayfa-motat-" + grup, "s:motat", new { bas, bit = Tr.Bugun(), grup });
+            yield return new EkranSenaryosu("sayfa-motat-" + grup, "s:motat", new { bas, bit = Tr.Bugun(), sekme = grup });
         var donem = app.Listele("beyan_donem", new Kosul { ["durum"] = "kilitlendi" }, "id ASC", 1).FirstOrDefault();
         if (donem != null) yield return new EkranSenaryosu("sayfa-kutle-denge-kilitli", "s:kutle-denge", new { id = donem.Id });
         yield return new EkranSenaryosu("sayfa-kutle-denge-bu-ay", "s:kutle-denge", new { yil = Saat.Simdi.Year, ay = Saat.Simdi.Month });

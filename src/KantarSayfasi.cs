@@ -323,6 +323,7 @@ public static class KantarSayfasi
                         ["sefer_id"] = Atd.Id(seferAlani.SeciliDeger),
                         ["ilk_tartim_kg"] = agirlik.Deger,
                         ["ilk_tartim_zamani"] = simdi,
+                        ["operator_id"] = app.Kimlik.KullaniciId,
                         ["tartim_kaynagi"] = kaynakKodu,
                         ["elle_giris_nedeni"] = kaynakKodu == "elle" && Atd.Metin(elleNeden.Deger).Length > 0 ? Atd.Metin(elleNeden.Deger) : null,
                         ["dis_kantar_fis_no"] = Atd.Metin(disFis.Deger).Length > 0 ? Atd.Metin(disFis.Deger) : null,

@@ -1,5 +1,6 @@
-// Stand-in for the CY framework (CY.Arayuz): the WPF shell (Windows only; WPF cannot run here).
-// Written from shared/DESIGN.md; not the original framework.
+// Stand-in for the CY framework (CY.Arayuz): the plain WPF shell (Windows only; WPF cannot run here).
+// First run, sign-in, main window (dashboard, pages, reports, lists), list, record and form windows.
+// Its data comes from Kayitlar, which runs without WPF. Written from shared/DESIGN.md; not the original framework.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -8,23 +9,24 @@ using CY.Veri;
 
 namespace CY.Arayuz;
 
-internal static class Kabuk
+internal sealed class Kabuk(ArayuzSektoru sektor, Uygulama app) : IKabuk
 {
+    private readonly List<(string Tablo, Action Yenile)> acikListeler = [];
+
     private static Application Uygulamasi()
     {
-        var a = Application.Current ?? new Application();
+        var a = Application.Current ?? new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
         foreach (var (ad, renk) in new[] { ("TextBrush", Colors.Black), ("DangerBrush", Color.FromRgb(0xDC, 0x26, 0x26)), ("LineBrush", Colors.LightGray), ("CardAltBrush", Color.FromRgb(0xF5, 0xF5, 0xF5)) })
             a.Resources[ad] = new SolidColorBrush(renk);
         return a;
     }
 
-    /// <summary>Draws a registered page ("s:ad") or report ("r:ad") with its parameters.</summary>
+    /// <summary>Draws a registered page ("s:ad") or report ("r:ad") with its parameters; Yenile redraws it.</summary>
     internal static FrameworkElement Ciz(Uygulama app, string hedef, IDictionary<string, object?> parametreler)
     {
         var kap = new ContentControl();
         var b = new SayfaBaglami(app, parametreler);
-        var tablo = hedef.StartsWith("r:", StringComparison.Ordinal) ? app.Davranis.Raporlar : app.Davranis.Sayfalar;
-        var f = tablo[hedef[2..]];
+        var f = (hedef.StartsWith("r:", StringComparison.Ordinal) ? app.Davranis.Raporlar : app.Davranis.Sayfalar)[hedef[2..]];
         void Yeniden()
         {
             var sonuc = f(app, b);
@@ -44,16 +46,135 @@ internal static class Kabuk
         return kap;
     }
 
+    private static Window Pencere(string baslik, UIElement icerik, double w = 900, double h = 640)
+        => new() { Title = baslik, Width = w, Height = h, Content = new ScrollViewer { Content = new Border { Padding = new Thickness(16), Child = icerik } } };
+
     internal static int Calistir(ArayuzSektoru sektor, Uygulama app)
     {
         var a = Uygulamasi();
+        var kabuk = new Kabuk(sektor, app);
+        Gezgin.Kabuk = kabuk;
+        Ileti.SorIslevi = (m, b, e, h) => MessageBox.Show(m + "\n\n" + e + " / " + h, b, MessageBoxButton.YesNo) == MessageBoxResult.Yes;
+        Ileti.DosyaSecIslevi = filtre => new Microsoft.Win32.OpenFileDialog { Filter = filtre } is var d && d.ShowDialog() == true ? d.FileName : null;
+        Ileti.KopyalaIslevi = Clipboard.SetText;
+        Ileti.Bildirildi += m => MessageBox.Show(m, sektor.Marka.Ad);
+        app.Bildirildi += (tur, m) => MessageBox.Show(m, sektor.Marka.Ad, MessageBoxButton.OK, tur == "hata" ? MessageBoxImage.Error : tur == "uyari" ? MessageBoxImage.Warning : MessageBoxImage.Information);
+        KayitIslemleri.Degisti += (tablo, _) => { foreach (var l in kabuk.acikListeler.Where(l => l.Tablo == tablo).ToList()) l.Yenile(); };
+        return a.Run(kabuk.IlkPencere());
+    }
+
+    /// <summary>First run (empty database), sign-in when users exist, else the main window as manager.</summary>
+    private Window IlkPencere()
+    {
+        var m = sektor.Marka;
+        if (app.Db.DegerTam("SELECT COUNT(*) FROM `ayar` WHERE `anahtar` = 'firma_adi'") == 0)
+        {
+            var firma = Ui.Metin(sektor.FirmaEtiketi, null, sektor.FirmaOrnegi, true);
+            YerTutucu.SetMetin(firma, sektor.FirmaOrnegi);
+            var w = Pencere(m.Ad, new TextBlock(), 640, 560);
+            void Basla(bool demo)
+            {
+                if (demo) foreach (var f in app.Davranis.Demolar) f(app);
+                else if (string.IsNullOrWhiteSpace(firma.Deger)) { MessageBox.Show(sektor.FirmaEtiketi + "?"); return; }
+                if (!demo) app.AyarYaz("firma_adi", firma.Deger!.Trim());
+                AnaPencere().Show(); w.Close();
+            }
+            ((Border)((ScrollViewer)w.Content).Content).Child = Ui.Dikey(12, Ui.Yazi(m.Ad, boyut: 26, kalin: true), Ui.Yazi(sektor.GirisBasligi, true),
+                Ui.Dikey(4, [.. m.GirisMaddeleri.Select(g => (UIElement)Ui.Yazi("• " + g.Split('|').Last()))]), firma,
+                Ui.Yatay(8, Ui.Buton("Başla", "ana", null, () => Basla(false)), Ui.Buton("Demo verisiyle başla (" + sektor.DemoFirmaAdi + ")", "ikincil", null, () => Basla(true))));
+            return w;
+        }
+        if (app.Db.DegerTam("SELECT COUNT(*) FROM `sistem_kullanici` WHERE `aktif` = 1") == 0) return AnaPencere();
+        var eposta = Ui.Metin("E-posta");
+        var sifre = new PasswordBox();
+        var g = Pencere(m.Ad + " — giriş", new TextBlock(), 420, 360);
+        void Gir(bool yonetici)
+        {
+            if (!yonetici && !app.Kimlik.GirisYap(eposta.Deger ?? string.Empty, sifre.Password)) { MessageBox.Show("E-posta ya da şifre hatalı."); return; }
+            AnaPencere().Show(); g.Close();
+        }
+        ((Border)((ScrollViewer)g.Content).Content).Child = Ui.Dikey(10, Ui.Yazi(m.Ad, boyut: 22, kalin: true), eposta, Ui.Yazi("Şifre"), sifre,
+            Ui.Yatay(8, Ui.Buton("Giriş", "ana", null, () => Gir(false)), Ui.Buton("Yönetici olarak devam et", "hayalet", null, () => Gir(true))));
+        return g;
+    }
+
+    private Window AnaPencere()
+    {
         var sekmeler = new TabControl();
         var pano = Ui.Dikey(12, [.. app.Davranis.PanoOzeller.Values.Select(p => p(app) as UIElement)]);
         sekmeler.Items.Add(new TabItem { Header = "Pano", Content = new ScrollViewer { Content = pano } });
         foreach (var ad in app.Davranis.Sayfalar.Keys) sekmeler.Items.Add(new TabItem { Header = ad, Content = new ScrollViewer { Content = Ciz(app, "s:" + ad, new Dictionary<string, object?>()) } });
         foreach (var ad in app.Davranis.Raporlar.Keys) sekmeler.Items.Add(new TabItem { Header = ad, Content = new ScrollViewer { Content = Ciz(app, "r:" + ad, new Dictionary<string, object?>()) } });
-        return a.Run(new Window { Title = sektor.Marka.Ad, Width = 1280, Height = 860, Content = sekmeler });
+        var tablolar = app.Db.Kolon("SELECT `name` FROM `sqlite_master` WHERE `type` = 'table' AND `name` NOT LIKE 'sqlite_%' AND `name` NOT LIKE 'cy_%' AND `name` NOT IN ('ayar', 'islem_kaydi') AND `name` NOT IN (SELECT `kalem` FROM `cy_kalem_tablo`) ORDER BY `name`").Select(Cevir.Metin);
+        sekmeler.Items.Add(new TabItem { Header = "Listeler", Content = Ui.Dikey(6, [.. tablolar.Select(t => (UIElement)Ui.Baglanti(t, () => Liste(t, null)))]) });
+        return new Window { Title = sektor.Marka.Ad + " — " + (app.Ayar("firma_adi") ?? string.Empty), Width = 1280, Height = 860, Content = sekmeler };
     }
+
+    public void Liste(string tablo, object? filtre)
+    {
+        var kap = new ContentControl();
+        void Doldur()
+        {
+            var satirlar = Kayitlar.Liste(app, tablo, filtre);
+            var alanlar = satirlar.FirstOrDefault()?.Kayit.Select(x => x.Key).Take(10).ToArray() ?? [];
+            kap.Content = Ui.Tablo([.. alanlar.Select(a => new TabloSutunu(a))],
+                satirlar.Select(s => alanlar.Select(a => (object?)app.Goster(tablo, a, s.Kayit[a])).ToArray()),
+                null, i => Ac(tablo, satirlar[i].Kayit.Id), "Kayıt yok.", true, i => satirlar[i].Renk, true);
+        }
+        Doldur();
+        acikListeler.Add((tablo, Doldur));
+        var w = Pencere(tablo, Ui.Dikey(8, Ui.Buton("Yeni", "ana", null, () => YeniKayit(tablo)), kap), 1100, 700);
+        w.Closed += (_, _) => acikListeler.RemoveAll(l => l.Yenile == Doldur);
+        w.Show();
+    }
+
+    public void Ac(string tablo, long id)
+    {
+        var g = Kayitlar.Gorunum(app, tablo, id);
+        Window? w = null;
+        var eylemler = new List<UIElement>
+        {
+            Ui.Buton("Düzenle", "ikincil", null, () => { if (Duzenle(tablo, id)) { w?.Close(); Ac(tablo, id); } }),
+            Ui.Buton("Sil", "tehlike", null, () =>
+            {
+                if (Ileti.Sor("Kayıt silinsin mi?", tablo, "Sil", "Vazgeç") && KayitIslemleri.Dene(app, () => app.Sil(tablo, id))) { KayitIslemleri.Duyur(tablo, id); w?.Close(); }
+            }),
+        };
+        eylemler.AddRange(g.Belgeler.Select(b => (UIElement)Ui.Buton(b, "hayalet", null, () => Ileti.Baglanti(ArayuzUzantilari.BelgeDosyasi(app, b, g.Kayit)))));
+        eylemler.AddRange(g.Islemler.Where(i => i.Sayfa is not null).Select(i => (UIElement)Ui.Buton(i.Ad, "ana", null,
+            () => Pencere(i.Ad, Ciz(app, "s:" + i.Sayfa, new Dictionary<string, object?> { ["id"] = id }), 1200, 800).Show())));
+        var detay = app.Davranis.DetayEkleri.TryGetValue(tablo, out var d) ? d(g.Kayit, app) as UIElement : null;
+        w = Pencere(tablo + " — " + app.GorunumAdi(tablo, g.Kayit), Ui.Dikey(12, Ui.Yatay(8, [.. eylemler]), Ui.TanimListesi([.. g.Alanlar.Select(a => (a.Alan, (object)a.Deger))]), detay));
+        w.Show();
+    }
+
+    /// <summary>The form window: one input per writable column; true when saved.</summary>
+    private bool Form(string tablo, long? id, Kayit baslangic)
+    {
+        var girdiler = Kayitlar.FormAlanlari(app, tablo).Select(a => (Alan: a, Kutu: Ui.Metin(a, Cevir.Metin(baslangic[a])))).ToList();
+        bool kaydedildi = false;
+        Window? w = null;
+        var kaydet = Ui.Buton("Kaydet", "ana", null, () =>
+        {
+            var veri = new Kayit();
+            foreach (var (a, k) in girdiler) veri[a] = string.IsNullOrWhiteSpace(k.Deger) ? null : k.Deger.Trim();
+            long yeni = 0;
+            if (KayitIslemleri.Dene(app, () => yeni = app.Kaydet(tablo, veri, id))) { kaydedildi = true; KayitIslemleri.Duyur(tablo, yeni); w!.Close(); }
+        });
+        w = Pencere(tablo, Ui.Dikey(8, [.. girdiler.Select(g => (UIElement)g.Kutu), kaydet]), 640, 760);
+        w.ShowDialog();
+        return kaydedildi;
+    }
+
+    public bool Duzenle(string tablo, long id) => Form(tablo, id, Kayitlar.FormVerisi(app, tablo, id));
+
+    public Kayit? YeniKayit(string tablo)
+    {
+        long once = app.Db.DegerTam("SELECT COALESCE(MAX(`id`), 0) FROM " + app.Db.Q(tablo));
+        return Form(tablo, null, Kayitlar.YeniKayit(app, tablo)) ? app.Db.Satir("SELECT * FROM " + app.Db.Q(tablo) + " WHERE `id` > ? ORDER BY `id` DESC LIMIT 1", once) : null;
+    }
+
+    public void Rapor(string ad) => Pencere(ad, Ciz(app, "r:" + ad, new Dictionary<string, object?>()), 1200, 800).Show();
 
     /// <summary>--ekran: each scenario drawn and saved as &lt;klasor&gt;/&lt;ad&gt;.png.</summary>
     internal static int Ekranlar(ArayuzSektoru sektor, Uygulama app, string klasor)

@@ -1,0 +1,74 @@
+// Stand-in for the CY framework (CY.Arayuz): the non-WPF part of the shell's list, record view and
+// form windows, so that it runs in tests. Written from shared/DESIGN.md; not the original framework.
+using CY.Veri;
+
+namespace CY.Arayuz;
+
+/// <summary>A list row: the record with its virtual values, and its colour name.</summary>
+public record ListeSatiri(Kayit Kayit, string? Renk);
+
+/// <summary>What the record view shows, less the DetayEk section (WPF).</summary>
+public record KayitGorunumu(Kayit Kayit, List<(string Alan, string Deger)> Alanlar, List<string> Belgeler, List<(int No, string Ad, string? Sayfa)> Islemler);
+
+public static class Kayitlar
+{
+    /// <summary>A list filter: an anonymous object (column = value), a dictionary or a Kosul.</summary>
+    public static Kosul Filtre(object? filtre)
+    {
+        if (filtre is Kosul k) return k;
+        var sonuc = new Kosul();
+        if (filtre is IEnumerable<KeyValuePair<string, object?>> sozluk) { foreach (var (a, d) in sozluk) sonuc[a] = d; }
+        else if (filtre is not null) foreach (var p in filtre.GetType().GetProperties()) sonuc[p.Name] = p.GetValue(filtre);
+        return sonuc;
+    }
+
+    /// <summary>The record with the table's Sanal values added.</summary>
+    public static Kayit Hazirla(Uygulama app, string tablo, Kayit kayit)
+    {
+        var k = kayit.Kopya();
+        if (app.Davranis.Sanallar.TryGetValue(tablo, out var sanallar))
+            foreach (var (alan, hesap) in sanallar) k[alan] = hesap(k, app);
+        return k;
+    }
+
+    /// <summary>List rows: Listele (with the table's ListeKosul), Sanal values, SatirRengi.</summary>
+    public static List<ListeSatiri> Liste(Uygulama app, string tablo, object? filtre = null)
+    {
+        app.Davranis.SatirRenkleri.TryGetValue(tablo, out var renk);
+        return app.Listele(tablo, Filtre(filtre), "`id` DESC")
+            .Select(k => Hazirla(app, tablo, k))
+            .Select(k => new ListeSatiri(k, renk?.Invoke(k, app))).ToList();
+    }
+
+    /// <summary>Record view: fields with option labels, Sanal values, offered documents and actions.</summary>
+    public static KayitGorunumu Gorunum(Uygulama app, string tablo, long id)
+    {
+        var k = Hazirla(app, tablo, app.Bul(tablo, id) ?? throw new Hata("Kayıt bulunamadı: " + tablo + " #" + id));
+        var alanlar = k.Select(x => (x.Key, app.Goster(tablo, x.Key, x.Value))).ToList();
+        var islemler = app.Db.Satirlar("SELECT * FROM `cy_islem` WHERE `tablo` = ? ORDER BY `no`", tablo)
+            .Where(i => !app.Davranis.IslemKosullari.TryGetValue((tablo, (int)i.Tam("no")), out var f) || f(k, app))
+            .Select(i => ((int)i.Tam("no"), i.Metin("ad"), i.MetinVeyaNull("sayfa"))).ToList();
+        return new KayitGorunumu(k, alanlar, ArayuzUzantilari.SunulanBelgeler(app, tablo, k), islemler);
+    }
+
+    /// <summary>A new record's starting values: Varsayilan, then FormOnce with a null id.</summary>
+    public static Kayit YeniKayit(Uygulama app, string tablo)
+    {
+        var k = new Kayit();
+        if (app.Davranis.Varsayilanlar.TryGetValue(tablo, out var v)) foreach (var (alan, f) in v) k[alan] = f(app);
+        if (app.Davranis.FormOnceler.TryGetValue(tablo, out var fo)) foreach (var f in fo) f(k, app, null);
+        return k;
+    }
+
+    /// <summary>An existing record's form values: the stored row, then FormOnce with its id.</summary>
+    public static Kayit FormVerisi(Uygulama app, string tablo, long id)
+    {
+        var k = app.Bul(tablo, id) ?? throw new Hata("Kayıt bulunamadı: " + tablo + " #" + id);
+        if (app.Davranis.FormOnceler.TryGetValue(tablo, out var fo)) foreach (var f in fo) f(k, app, id);
+        return k;
+    }
+
+    /// <summary>The writable columns of a table, as the form shows them.</summary>
+    public static List<string> FormAlanlari(Uygulama app, string tablo)
+        => app.Db.Kolonlar(tablo).Yazilir.Where(a => a is not ("id" or "olusturma" or "guncelleme" or "olusturan_id")).ToList();
+}

@@ -1,0 +1,111 @@
+using CY.Arayuz;
+using CY.Veri;
+using Xunit;
+
+namespace AtikDenge.Tests;
+
+/// <summary>Screen scenarios and the shell's list, record and form data (the non-WPF part).</summary>
+public class ArayuzTestleri
+{
+    [Fact]
+    public void Ekran_senaryolari_demo_kayitlarini_ve_sayfanin_sekmelerini_adlandirir()
+    {
+        using var app = Ortam.DemoAc();
+        var s = new AtikDengeSektoru().EkranSenaryolari(app).ToDictionary(x => x.Ad, x => x.ParametreSozlugu());
+        Assert.Equal(app.Db.DegerTam("SELECT `id` FROM `tartim` WHERE `durum` = 'ilk_tartim_alindi' ORDER BY `ilk_tartim_zamani` LIMIT 1"), s["sayfa-kantar-ikinci-tartim"]["id"]);
+        Assert.Equal("tesise_ulasti", app.Bul("sefer", (long)s["sayfa-kantar-seferden"]["sefer"]!)!.Metin("durum"));
+        foreach (var sekme in new[] { "eksik", "onay", "eslesti" }) Assert.Equal(sekme, s["sayfa-motat-" + sekme]["sekme"]);
+        Assert.Equal("kilitlendi", app.Bul("beyan_donem", (long)s["sayfa-kutle-denge-kilitli"]["id"]!)!.Metin("durum"));
+    }
+
+    [Fact]
+    public void Portal_kullanicisi_yalnizca_kendi_carisinin_kayitlarini_sofor_kendi_seferlerini_gorur()
+    {
+        using var app = Ortam.DemoAc();
+        long gebze = Ortam.Cari(app, "Gebze Otomotiv Yan Sanayi A.Ş.");
+        Assert.True(app.Kimlik.GirisYap("portal@demo.local", "Demo1234"));
+        foreach (var (tablo, alan) in new[] { ("cari", "id"), ("tartim", "cari_id"), ("uatf_kayit", "uretici_cari_id"), ("cari_hareket", "cari_id"), ("sefer", "cari_id") })
+        {
+            var satirlar = Kayitlar.Liste(app, tablo);
+            Assert.NotEmpty(satirlar);
+            Assert.All(satirlar, r => Assert.Equal(gebze, r.Kayit.Tam(alan)));
+        }
+
+        Assert.True(app.Kimlik.GirisYap("sofor@demo.local", "Demo1234"));
+        var seferler = Kayitlar.Liste(app, "sefer");
+        Assert.Equal(app.Db.DegerTam("SELECT COUNT(*) FROM `sefer` WHERE `sofor_id` = ?", app.Kimlik.KullaniciId), seferler.Count);
+        Assert.All(seferler, r => Assert.Equal(app.Kimlik.KullaniciId, r.Kayit.Tam("sofor_id")));
+    }
+
+    private static string? Renk(Uygulama app, string tablo, long id) => Kayitlar.Liste(app, tablo, new { id }).Single().Renk;
+
+    [Fact]
+    public void Satir_renkleri()
+    {
+        using var app = Ortam.DemoAc();
+        Assert.Equal("sari", Renk(app, "tartim", app.Db.DegerTam("SELECT `id` FROM `tartim` WHERE `durum` = 'ilk_tartim_alindi' LIMIT 1")));
+        Assert.Equal("kirmizi", Renk(app, "tartim", app.Db.DegerTam("SELECT `id` FROM `tartim` WHERE `durum` = 'reddedildi' LIMIT 1")));
+        long teh = Ortam.Kod(app, "15 01 10*");
+        Assert.Equal("sari", Renk(app, "atik_kodu", teh));
+        app.Kaydet("atik_kodu", new Kayit { ["aktif"] = 0 }, teh);
+        Assert.Equal("sari", Renk(app, "atik_kodu", teh));
+        Assert.Equal("gri", Renk(app, "atik_kodu", Ortam.Kod(app, "20 03 01")));
+        Assert.Null(Renk(app, "atik_kodu", Ortam.Kod(app, "15 01 01")));
+
+        long d1 = Ortam.Alan(app, "D1");
+        Assert.Null(Renk(app, "depo_alani", d1));
+        decimal eksik = 12000m * 0.9m - Atd.AlanStokKg(app, d1);
+        app.Kaydet("stok_hareket", new Kayit { ["tarih"] = Tr.Simdi(), ["kaynak_tur"] = "acilis", ["atik_kodu_id"] = Ortam.Kod(app, "19 12 12"), ["depo_alani_id"] = d1, ["giris_kg"] = eksik });
+        Assert.Equal("kirmizi", Renk(app, "depo_alani", d1));
+    }
+
+    [Fact]
+    public void Sanal_degerler_listede_ve_kayit_gorunumunde()
+    {
+        using var app = Ortam.DemoAc();
+        long cari = Ortam.Cari(app, "Körfez Ambalaj ve Matbaa Ltd. Şti.");
+        Assert.Equal(Atd.CariBakiye(app, cari), Kayitlar.Gorunum(app, "cari", cari).Kayit["bakiye"]);
+        Assert.True(app.Kimlik.GirisYap("kantar@demo.local", "Demo1234"));
+        Assert.Null(Kayitlar.Liste(app, "cari", new { id = cari }).Single().Kayit["bakiye"]);
+        app.Kimlik.Cikis();
+
+        long d1 = Ortam.Alan(app, "D1");
+        Assert.Equal(Atd.AlanDoluluk(app, app.Bul("depo_alani", d1)!), Kayitlar.Liste(app, "depo_alani", new { id = d1 }).Single().Kayit["doluluk"]);
+        Assert.Equal(["gecerli", "gecerli", "eski", "yok"], Kayitlar.Liste(app, "arac").OrderBy(r => r.Kayit.Id).Select(r => r.Kayit.Metin("dara_durumu")));
+
+        long belge = app.Kaydet("belge", new Kayit { ["tur"] = "kantar_muayene", ["baslangic"] = Tr.TarihEkle(Tr.Bugun(), -300), ["bitis"] = Tr.TarihEkle(Tr.Bugun(), 30) });
+        var b = Kayitlar.Gorunum(app, "belge", belge);
+        Assert.Equal((30, "yaklasiyor"), ((int?)b.Kayit["kalan_gun"], b.Kayit.Metin("gecerlilik")));
+        Assert.Contains(("tur", "Kantar muayenesi"), b.Alanlar);
+        Assert.Equal("sari", Renk(app, "belge", belge));
+    }
+
+    [Fact]
+    public void Yeni_kayit_varsayilanlari_ve_portal_formu()
+    {
+        using var app = Ortam.DemoAc();
+        var donem = Kayitlar.YeniKayit(app, "beyan_donem");
+        Assert.Equal((Atd.GecenAyBasi().Year.ToString(), (long)Atd.GecenAyBasi().Month), (donem["yil"], donem["ay"]));
+        Assert.True(Kayitlar.YeniKayit(app, "sefer").Bos("cari_id"));
+
+        Assert.True(app.Kimlik.GirisYap("portal@demo.local", "Demo1234"));
+        var sefer = Kayitlar.YeniKayit(app, "sefer");
+        Assert.Equal((Ortam.Cari(app, "Gebze Otomotiv Yan Sanayi A.Ş."), "portal"), (sefer.Tam("cari_id"), sefer.Metin("talep_kanali")));
+        long mevcut = app.Db.DegerTam("SELECT `id` FROM `sefer` WHERE `talep_kanali` = 'whatsapp' LIMIT 1");
+        Assert.Equal("whatsapp", Kayitlar.FormVerisi(app, "sefer", mevcut).Metin("talep_kanali"));
+    }
+
+    [Fact]
+    public void Ikinci_tartim_islemi_yalnizca_bekleyen_fiste_sunulur_alan_hareket_listesi_suzulur()
+    {
+        using var app = Ortam.DemoAc();
+        var bekleyen = Kayitlar.Gorunum(app, "tartim", app.Db.DegerTam("SELECT `id` FROM `tartim` WHERE `durum` = 'ilk_tartim_alindi' LIMIT 1"));
+        Assert.Equal([(0, "İkinci tartım", "kantar")], bekleyen.Islemler);
+        Assert.Empty(Kayitlar.Gorunum(app, "tartim", app.Db.DegerTam("SELECT `id` FROM `tartim` WHERE `durum` = 'tamamlandi' LIMIT 1")).Islemler);
+
+        long b1 = Ortam.Alan(app, "B1");
+        var hareketler = Kayitlar.Liste(app, "stok_hareket", new { depo_alani_id = b1 });
+        Assert.Equal(app.Db.DegerTam("SELECT COUNT(*) FROM `stok_hareket` WHERE `depo_alani_id` = ?", b1), hareketler.Count);
+        Assert.All(hareketler, h => Assert.Equal(b1, h.Kayit.Tam("depo_alani_id")));
+    }
+}
