@@ -73,11 +73,14 @@ public class SecimAlani : EtiketliAlan
 public class SayiAlani : EtiketliAlan
 {
     private readonly decimal? min, max;
-    public SayiAlani(string? etiket, decimal? deger, int basamak, string? birim, decimal? min, decimal? max) : base(etiket, new TextBox())
+    public SayiAlani(string? etiket, decimal? deger, int basamak, string? birim, decimal? min, decimal? max) : base(etiket, new DockPanel())
     {
-        Kutu = (TextBox)Children[1];
+        var satir = (DockPanel)Children[1];
+        var b = new TextBlock { Text = birim ?? string.Empty, Margin = new Thickness(4, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+        DockPanel.SetDock(b, Dock.Right);
+        satir.Children.Add(b);
+        satir.Children.Add(Kutu = new TextBox { HorizontalContentAlignment = HorizontalAlignment.Right });
         Basamak = basamak; this.min = min; this.max = max;
-        if (birim is not null) Kutu.ToolTip = birim;
         Deger = deger;
     }
     public TextBox Kutu { get; }
@@ -91,7 +94,7 @@ public class SayiAlani : EtiketliAlan
             if (!decimal.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var x)) return null;
             return Math.Min(max ?? x, Math.Max(min ?? x, x));
         }
-        set => Kutu.Text = value is null ? string.Empty : value.Value.ToString((SabitBasamak ? "N" : "#,0.") + (SabitBasamak ? Basamak.ToString() : new string('#', Basamak)), Tr.Kultur);
+        set => Kutu.Text = value is null ? string.Empty : SabitBasamak ? Tr.SayiBicim(value.Value, Basamak) : Tr.SayiKisa(value.Value, Basamak);
     }
 }
 
@@ -196,7 +199,11 @@ public static class Ui
         return g;
     }
     public static UIElement Izgara(IEnumerable<UIElement> ogeler, int sutun = 3, double aralik = 12, double minGenislik = 180)
-        => Ekle(new UniformGrid { Columns = Math.Max(1, sutun) }, ogeler);
+    {
+        var g = Ekle(new UniformGrid { Columns = Math.Max(1, sutun) }, ogeler);
+        foreach (FrameworkElement f in g.Children.OfType<FrameworkElement>()) { f.Margin = new Thickness(aralik / 2); f.MinWidth = minGenislik; }
+        return g;
+    }
     public static UIElement DengeliIzgara(IEnumerable<UIElement> ogeler, int sutun = 4, double aralik = 12, double minGenislik = 180)
         => Izgara(ogeler, sutun, aralik, minGenislik);
     public static FrameworkElement Kart(UIElement icerik, string? baslik = null, UIElement? sag = null)

@@ -31,6 +31,10 @@ public class KantarTestleri
         using var app = Ortam.DemoAc();
         long cari = Ortam.Cari(app, Matbaa), atik = Ortam.Kod(app, "15 01 01"), a2 = Ortam.Alan(app, "A2");
         decimal stok = Atd.Stok(app, atik, null, a2), bakiye = Atd.CariBakiye(app, cari);
+        // The weighbridge operator saves the slip; the posting it makes is written although the
+        // operator may not write account movements by hand.
+        Assert.True(app.Kimlik.GirisYap("kantar@demo.local", "Demo1234"));
+        Assert.Contains("yetkiniz yok", Assert.Throws<Hata>(() => app.Kaydet("cari_hareket", new Kayit { ["cari_id"] = cari, ["tur"] = "tahsilat", ["tutar"] = 1 })).Message);
         long id = IlkTartim(app, cari, 15000, Kalem(app));
         Assert.Equal("ilk_tartim_alindi", app.Bul("tartim", id)!.Metin("durum"));
         Assert.Equal(stok, Atd.Stok(app, atik, null, a2));
