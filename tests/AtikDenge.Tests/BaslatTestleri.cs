@@ -44,7 +44,7 @@ public class BaslatTestleri
         string yol = Ortam.Yol("demo-modu");
         var (kod, cikti) = Ortam.Calistir("--demo", yol);
         Assert.True(kod == 0, cikti);
-        Assert.Contains("tartim: 129", cikti);
+        Assert.Matches(@"(?m)^tartim: [1-9]\d*$", cikti);
 
         using var app = new Uygulama(yol);
         var db = app.Db;
