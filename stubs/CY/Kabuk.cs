@@ -71,31 +71,29 @@ internal sealed class Kabuk(ArayuzSektoru sektor, Uygulama app) : IKabuk
         {
             var firma = Ui.Metin(sektor.FirmaEtiketi, null, sektor.FirmaOrnegi, true);
             YerTutucu.SetMetin(firma, sektor.FirmaOrnegi);
-            var w = Pencere(m.Ad, new TextBlock(), 640, 560);
+            Window? w = null;
             void Basla(bool demo)
             {
                 if (demo) foreach (var f in app.Davranis.Demolar) f(app);
                 else if (string.IsNullOrWhiteSpace(firma.Deger)) { MessageBox.Show(sektor.FirmaEtiketi + "?"); return; }
                 if (!demo) app.AyarYaz("firma_adi", firma.Deger!.Trim());
-                AnaPencere().Show(); w.Close();
+                AnaPencere().Show(); w!.Close();
             }
-            ((Border)((ScrollViewer)w.Content).Content).Child = Ui.Dikey(12, Ui.Yazi(m.Ad, boyut: 26, kalin: true), Ui.Yazi(sektor.GirisBasligi, true),
+            return w = Pencere(m.Ad, Ui.Dikey(12, Ui.Yazi(m.Ad, boyut: 26, kalin: true), Ui.Yazi(sektor.GirisBasligi, true),
                 Ui.Dikey(4, [.. m.GirisMaddeleri.Select(g => (UIElement)Ui.Yazi("• " + g.Split('|').Last()))]), firma,
-                Ui.Yatay(8, Ui.Buton("Başla", "ana", null, () => Basla(false)), Ui.Buton("Demo verisiyle başla (" + sektor.DemoFirmaAdi + ")", "ikincil", null, () => Basla(true))));
-            return w;
+                Ui.Yatay(8, Ui.Buton("Başla", "ana", null, () => Basla(false)), Ui.Buton("Demo verisiyle başla (" + sektor.DemoFirmaAdi + ")", "ikincil", null, () => Basla(true)))), 640, 560);
         }
         if (app.Db.DegerTam("SELECT COUNT(*) FROM `sistem_kullanici` WHERE `aktif` = 1") == 0) return AnaPencere();
         var eposta = Ui.Metin("E-posta");
         var sifre = new PasswordBox();
-        var g = Pencere(m.Ad + " — giriş", new TextBlock(), 420, 360);
+        Window? g = null;
         void Gir(bool yonetici)
         {
             if (!yonetici && !app.Kimlik.GirisYap(eposta.Deger ?? string.Empty, sifre.Password)) { MessageBox.Show("E-posta ya da şifre hatalı."); return; }
-            AnaPencere().Show(); g.Close();
+            AnaPencere().Show(); g!.Close();
         }
-        ((Border)((ScrollViewer)g.Content).Content).Child = Ui.Dikey(10, Ui.Yazi(m.Ad, boyut: 22, kalin: true), eposta, Ui.Yazi("Şifre"), sifre,
-            Ui.Yatay(8, Ui.Buton("Giriş", "ana", null, () => Gir(false)), Ui.Buton("Yönetici olarak devam et", "hayalet", null, () => Gir(true))));
-        return g;
+        return g = Pencere(m.Ad + " — giriş", Ui.Dikey(10, Ui.Yazi(m.Ad, boyut: 22, kalin: true), eposta, Ui.Yazi("Şifre"), sifre,
+            Ui.Yatay(8, Ui.Buton("Giriş", "ana", null, () => Gir(false)), Ui.Buton("Yönetici olarak devam et", "hayalet", null, () => Gir(true)))), 420, 360);
     }
 
     private Window AnaPencere()

@@ -43,7 +43,7 @@ public static class Kayitlar
     /// <summary>Record view: fields with option labels, Sanal values, offered documents and actions.</summary>
     public static KayitGorunumu Gorunum(Uygulama app, string tablo, long id)
     {
-        var k = Hazirla(app, tablo, app.Bul(tablo, id) ?? throw new Hata("Kayıt bulunamadı: " + tablo + " #" + id));
+        var k = Hazirla(app, tablo, app.BulVeyaHata(tablo, id));
         var alanlar = k.Select(x => (x.Key, app.Goster(tablo, x.Key, x.Value))).ToList();
         var islemler = app.Db.Satirlar("SELECT * FROM `cy_islem` WHERE `tablo` = ? ORDER BY `no`", tablo)
             .Where(i => !app.Davranis.IslemKosullari.TryGetValue((tablo, (int)i.Tam("no")), out var f) || f(k, app))
@@ -63,7 +63,7 @@ public static class Kayitlar
     /// <summary>An existing record's form values: the stored row, then FormOnce with its id.</summary>
     public static Kayit FormVerisi(Uygulama app, string tablo, long id)
     {
-        var k = app.Bul(tablo, id) ?? throw new Hata("Kayıt bulunamadı: " + tablo + " #" + id);
+        var k = app.BulVeyaHata(tablo, id);
         if (app.Davranis.FormOnceler.TryGetValue(tablo, out var fo)) foreach (var f in fo) f(k, app, id);
         return k;
     }

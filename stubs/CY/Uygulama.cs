@@ -73,6 +73,9 @@ public sealed class Uygulama : IDisposable
 
     public Kayit? Bul(string tablo, long id) => Db.Satir("SELECT * FROM " + Db.Q(tablo) + " WHERE `id` = ?", id);
 
+    /// <summary>The record, or a Hata when there is none.</summary>
+    public Kayit BulVeyaHata(string tablo, long id) => Bul(tablo, id) ?? throw new Hata("Kayıt bulunamadı: " + tablo + " #" + id.ToString(Inv));
+
     /// <summary>Item table and its parent key, from the schema's cy_kalem_tablo rows.</summary>
     public (string Tablo, string Bag)? KalemTablosu(string tablo)
     {
@@ -80,9 +83,12 @@ public sealed class Uygulama : IDisposable
         return r is null ? null : (r.Metin("kalem"), r.Metin("bag"));
     }
 
+    private (string Tablo, string Bag) KalemTablosuVeyaHata(string tablo)
+        => KalemTablosu(tablo) ?? throw new Hata(tablo + " tablosunun kalem tablosu tanımlı değil.");
+
     public List<Kayit> Kalemler(string tablo, long id)
     {
-        var kt = KalemTablosu(tablo) ?? throw new Hata(tablo + " tablosunun kalem tablosu tanımlı değil.");
+        var kt = KalemTablosuVeyaHata(tablo);
         return Db.Satirlar("SELECT * FROM " + Db.Q(kt.Tablo) + " WHERE " + Db.Q(kt.Bag) + " = ? ORDER BY `id`", id);
     }
 
@@ -98,7 +104,7 @@ public sealed class Uygulama : IDisposable
         long sonId = 0;
         Db.KayitNoktasi(() =>
         {
-            Kayit? eski = id is long i ? Bul(tablo, i) ?? throw new Hata("Kayıt bulunamadı: " + tablo + " #" + i.ToString(Inv)) : null;
+            Kayit? eski = id is long i ? BulVeyaHata(tablo, i) : null;
             Kayit kayit = eski?.Kopya() ?? new Kayit();
             foreach (var (a, d) in veri) kayit[a] = d;
             List<Kayit>? kl = kalemler?.ToList();
@@ -148,7 +154,7 @@ public sealed class Uygulama : IDisposable
 
     private void KalemleriYaz(string tablo, long id, List<Kayit> kalemler, string simdi)
     {
-        var (kt, bag) = KalemTablosu(tablo) ?? throw new Hata(tablo + " tablosunun kalem tablosu tanımlı değil.");
+        var (kt, bag) = KalemTablosuVeyaHata(tablo);
         var (tum, _) = Db.Kolonlar(kt);
         List<long> kalan = [];
         foreach (var k in kalemler)
@@ -176,7 +182,7 @@ public sealed class Uygulama : IDisposable
         if (!Kimlik.Izin(tablo, "yaz")) throw new Hata("Bu kaydı silme yetkiniz yok (" + tablo + ").");
         Db.KayitNoktasi(() =>
         {
-            Kayit k = Bul(tablo, id) ?? throw new Hata("Kayıt bulunamadı: " + tablo + " #" + id.ToString(Inv));
+            Kayit k = BulVeyaHata(tablo, id);
             if (Davranis.SilOnceler.TryGetValue(tablo, out var onceler)) foreach (var f in onceler) f(k, this);
             if (KalemTablosu(tablo) is { } kt) Db.Sorgu("DELETE FROM " + Db.Q(kt.Tablo) + " WHERE " + Db.Q(kt.Bag) + " = ?", id);
             Db.Sorgu("DELETE FROM " + Db.Q(tablo) + " WHERE `id` = ?", id);

@@ -17,7 +17,6 @@ public sealed class Veritabani : IDisposable
         Yol = yol;
         baglanti = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = yol, Pooling = false }.ToString());
         baglanti.Open();
-        Sorgu("PRAGMA foreign_keys = OFF");
     }
 
     public string Yol { get; }
