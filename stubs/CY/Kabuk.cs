@@ -60,7 +60,18 @@ internal sealed class Kabuk(ArayuzSektoru sektor, Uygulama app) : IKabuk
         Ileti.Bildirildi += m => MessageBox.Show(m, sektor.Marka.Ad);
         app.Bildirildi += (tur, m) => MessageBox.Show(m, sektor.Marka.Ad, MessageBoxButton.OK, tur == "hata" ? MessageBoxImage.Error : tur == "uyari" ? MessageBoxImage.Warning : MessageBoxImage.Information);
         KayitIslemleri.Degisti += (tablo, _) => { foreach (var l in kabuk.acikListeler.Where(l => l.Tablo == tablo).ToList()) l.Yenile(); };
+        // An error outside KayitIslemleri.Dene (a file in use, a duplicate number) is shown, and the program goes on.
+        a.DispatcherUnhandledException += (_, e) => { MessageBox.Show(e.Exception.Message, sektor.Marka.Ad, MessageBoxButton.OK, MessageBoxImage.Error); e.Handled = true; };
         return a.Run(kabuk.IlkPencere());
+    }
+
+    /// <summary>Shows the main window as the application's main window, then closes the first-run or sign-in window.</summary>
+    private void AnaPencereyeGec(Window ilk)
+    {
+        var ana = AnaPencere();
+        Application.Current.MainWindow = ana;
+        ana.Show();
+        ilk.Close();
     }
 
     /// <summary>First run (empty database), sign-in when users exist, else the main window as manager.</summary>
@@ -77,7 +88,7 @@ internal sealed class Kabuk(ArayuzSektoru sektor, Uygulama app) : IKabuk
                 if (demo) foreach (var f in app.Davranis.Demolar) f(app);
                 else if (string.IsNullOrWhiteSpace(firma.Deger)) { MessageBox.Show(sektor.FirmaEtiketi + "?"); return; }
                 if (!demo) app.AyarYaz("firma_adi", firma.Deger!.Trim());
-                AnaPencere().Show(); w!.Close();
+                AnaPencereyeGec(w!);
             }
             return w = Pencere(m.Ad, Ui.Dikey(12, Ui.Yazi(m.Ad, boyut: 26, kalin: true), Ui.Yazi(sektor.GirisBasligi, true),
                 Ui.Dikey(4, [.. m.GirisMaddeleri.Select(g => (UIElement)Ui.Yazi("• " + g.Split('|').Last()))]), firma,
@@ -90,7 +101,7 @@ internal sealed class Kabuk(ArayuzSektoru sektor, Uygulama app) : IKabuk
         void Gir(bool yonetici)
         {
             if (!yonetici && !app.Kimlik.GirisYap(eposta.Deger ?? string.Empty, sifre.Password)) { MessageBox.Show("E-posta ya da şifre hatalı."); return; }
-            AnaPencere().Show(); g!.Close();
+            AnaPencereyeGec(g!);
         }
         return g = Pencere(m.Ad + " — giriş", Ui.Dikey(10, Ui.Yazi(m.Ad, boyut: 22, kalin: true), eposta, Ui.Yazi("Şifre"), sifre,
             Ui.Yatay(8, Ui.Buton("Giriş", "ana", null, () => Gir(false)), Ui.Buton("Yönetici olarak devam et", "hayalet", null, () => Gir(true)))), 420, 360);
@@ -103,8 +114,7 @@ internal sealed class Kabuk(ArayuzSektoru sektor, Uygulama app) : IKabuk
         sekmeler.Items.Add(new TabItem { Header = "Pano", Content = new ScrollViewer { Content = pano } });
         foreach (var ad in app.Davranis.Sayfalar.Keys) sekmeler.Items.Add(new TabItem { Header = ad, Content = new ScrollViewer { Content = Ciz(app, "s:" + ad, new Dictionary<string, object?>()) } });
         foreach (var ad in app.Davranis.Raporlar.Keys) sekmeler.Items.Add(new TabItem { Header = ad, Content = new ScrollViewer { Content = Ciz(app, "r:" + ad, new Dictionary<string, object?>()) } });
-        var tablolar = app.Db.Kolon("SELECT `name` FROM `sqlite_master` WHERE `type` = 'table' AND `name` NOT LIKE 'sqlite_%' AND `name` NOT LIKE 'cy_%' AND `name` NOT IN ('ayar', 'islem_kaydi') AND `name` NOT IN (SELECT `kalem` FROM `cy_kalem_tablo`) ORDER BY `name`").Select(Cevir.Metin);
-        sekmeler.Items.Add(new TabItem { Header = "Listeler", Content = Ui.Dikey(6, [.. tablolar.Select(t => (UIElement)Ui.Baglanti(t, () => Liste(t, null)))]) });
+        sekmeler.Items.Add(new TabItem { Header = "Listeler", Content = Ui.Dikey(6, [.. Kayitlar.Tablolar(app).Select(t => (UIElement)Ui.Baglanti(t, () => Liste(t, null)))]) });
         return new Window { Title = sektor.Marka.Ad + " — " + (app.Ayar("firma_adi") ?? string.Empty), Width = 1280, Height = 860, Content = sekmeler };
     }
 
@@ -114,10 +124,10 @@ internal sealed class Kabuk(ArayuzSektoru sektor, Uygulama app) : IKabuk
         void Doldur()
         {
             var satirlar = Kayitlar.Liste(app, tablo, filtre);
-            var alanlar = satirlar.FirstOrDefault()?.Kayit.Select(x => x.Key).Take(10).ToArray() ?? [];
-            kap.Content = Ui.Tablo([.. alanlar.Select(a => new TabloSutunu(a))],
+            var alanlar = satirlar.FirstOrDefault()?.Kayit.Select(x => x.Key).ToArray() ?? [];
+            kap.Content = Ui.YatayKaydirici(Ui.Tablo([.. alanlar.Select(a => new TabloSutunu(a))],
                 satirlar.Select(s => alanlar.Select(a => (object?)app.Goster(tablo, a, s.Kayit[a])).ToArray()),
-                null, i => Ac(tablo, satirlar[i].Kayit.Id), "Kayıt yok.", true, i => satirlar[i].Renk, true);
+                null, i => Ac(tablo, satirlar[i].Kayit.Id), "Kayıt yok.", true, i => satirlar[i].Renk, true));
         }
         Doldur();
         acikListeler.Add((tablo, Doldur));
@@ -142,35 +152,42 @@ internal sealed class Kabuk(ArayuzSektoru sektor, Uygulama app) : IKabuk
         eylemler.AddRange(g.Islemler.Where(i => i.Sayfa is not null).Select(i => (UIElement)Ui.Buton(i.Ad, "ana", null,
             () => Pencere(i.Ad, Ciz(app, "s:" + i.Sayfa, new Dictionary<string, object?> { ["id"] = id }), 1200, 800).Show())));
         var detay = app.Davranis.DetayEkleri.TryGetValue(tablo, out var d) ? d(g.Kayit, app) as UIElement : null;
-        w = Pencere(tablo + " — " + app.GorunumAdi(tablo, g.Kayit), Ui.Dikey(12, Ui.Yatay(8, [.. eylemler]), Ui.TanimListesi([.. g.Alanlar.Select(a => (a.Alan, (object)a.Deger))]), detay));
+        var kalemler = g.KalemAlanlari.Count == 0 ? null
+            : Ui.Bolum("Kalemler", Ui.YatayKaydirici(Ui.Tablo([.. g.KalemAlanlari.Select(a => new TabloSutunu(a, Genislik: "Auto"))], g.Kalemler, emptyText: "Kalem yok.")));
+        w = Pencere(tablo + " — " + app.GorunumAdi(tablo, g.Kayit), Ui.Dikey(12, Ui.Yatay(8, [.. eylemler]), Ui.TanimListesi([.. g.Alanlar.Select(a => (a.Alan, (object)a.Deger))]), kalemler, detay));
         w.Show();
     }
 
-    /// <summary>The form window: one input per writable column; true when saved.</summary>
-    private bool Form(string tablo, long? id, Kayit baslangic)
+    /// <summary>The form window: one input per writable column and, for a table with items, a grid of them; the id when saved.</summary>
+    private long? Form(string tablo, long? id, Kayit baslangic)
     {
         var girdiler = Kayitlar.FormAlanlari(app, tablo).Select(a => (Alan: a, Kutu: Ui.Metin(a, Cevir.Metin(baslangic[a])))).ToList();
-        bool kaydedildi = false;
+        var kalem = Kayitlar.KalemAlanlari(app, tablo);
+        // The stored items keep their id; one blank row adds an item.
+        var satirlar = kalem is { } kt
+            ? (id is long i ? app.Kalemler(tablo, i) : []).Append(new Kayit())
+                .Select(k => (Id: k.MetinVeyaNull("id"), Kutular: kt.Alanlar.Select(a => new TextBox { Text = Cevir.Metin(k[a]), MinWidth = 80 }).ToArray())).ToList()
+            : [];
+        long? kaydedilen = null;
         Window? w = null;
         var kaydet = Ui.Buton("Kaydet", "ana", null, () =>
         {
-            var veri = new Kayit();
-            foreach (var (a, k) in girdiler) veri[a] = string.IsNullOrWhiteSpace(k.Deger) ? null : k.Deger.Trim();
+            var alanlar = girdiler.ToDictionary(g => g.Alan, g => g.Kutu.Deger);
+            var kalemler = kalem is { } kt ? satirlar.Select(s => (IReadOnlyDictionary<string, string?>)kt.Alanlar.Zip(s.Kutular, (a, k) => (a, (string?)k.Text)).Append(("id", s.Id)).ToDictionary()).ToList() : null;
             long yeni = 0;
-            if (KayitIslemleri.Dene(app, () => yeni = app.Kaydet(tablo, veri, id))) { kaydedildi = true; KayitIslemleri.Duyur(tablo, yeni); w!.Close(); }
+            if (KayitIslemleri.Dene(app, () => yeni = Kayitlar.FormKaydet(app, tablo, id, alanlar, kalemler))) { kaydedilen = yeni; KayitIslemleri.Duyur(tablo, yeni); w!.Close(); }
         });
-        w = Pencere(tablo, Ui.Dikey(8, [.. girdiler.Select(g => (UIElement)g.Kutu), kaydet]), 640, 760);
+        var izgara = kalem is { } k2
+            ? Ui.Bolum(k2.Tablo, Ui.YatayKaydirici(Ui.Tablo([.. k2.Alanlar.Select(a => new TabloSutunu(a, Genislik: "Auto"))], satirlar.Select(s => (object?[])s.Kutular), cizgili: false, hover: false)))
+            : null;
+        w = Pencere(tablo, Ui.Dikey(8, [.. girdiler.Select(g => (UIElement)g.Kutu), izgara, kaydet]), 900, 760);
         w.ShowDialog();
-        return kaydedildi;
+        return kaydedilen;
     }
 
-    public bool Duzenle(string tablo, long id) => Form(tablo, id, Kayitlar.FormVerisi(app, tablo, id));
+    public bool Duzenle(string tablo, long id) => Form(tablo, id, Kayitlar.FormVerisi(app, tablo, id)) is not null;
 
-    public Kayit? YeniKayit(string tablo)
-    {
-        long once = app.Db.DegerTam("SELECT COALESCE(MAX(`id`), 0) FROM " + app.Db.Q(tablo));
-        return Form(tablo, null, Kayitlar.YeniKayit(app, tablo)) ? app.Db.Satir("SELECT * FROM " + app.Db.Q(tablo) + " WHERE `id` > ? ORDER BY `id` DESC LIMIT 1", once) : null;
-    }
+    public Kayit? YeniKayit(string tablo) => Form(tablo, null, Kayitlar.YeniKayit(app, tablo)) is long id ? app.Bul(tablo, id) : null;
 
     public void Rapor(string ad) => Pencere(ad, Ciz(app, "r:" + ad, new Dictionary<string, object?>()), 1200, 800).Show();
 

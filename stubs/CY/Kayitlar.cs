@@ -7,8 +7,9 @@ namespace CY.Arayuz;
 /// <summary>A list row: the record with its virtual values, and its colour name.</summary>
 public record ListeSatiri(Kayit Kayit, string? Renk);
 
-/// <summary>What the record view shows, less the DetayEk section (WPF).</summary>
-public record KayitGorunumu(Kayit Kayit, List<(string Alan, string Deger)> Alanlar, List<string> Belgeler, List<(int No, string Ad, string? Sayfa)> Islemler);
+/// <summary>What the record view shows, less the DetayEk section (WPF): fields, items (labels), documents and actions.</summary>
+public record KayitGorunumu(Kayit Kayit, List<(string Alan, string Deger)> Alanlar, List<string> KalemAlanlari, List<string[]> Kalemler,
+    List<string> Belgeler, List<(int No, string Ad, string? Sayfa)> Islemler);
 
 public static class Kayitlar
 {
@@ -31,9 +32,20 @@ public static class Kayitlar
         return k;
     }
 
+    /// <summary>The tables the list tab offers: those the user may read, less the item and framework tables.</summary>
+    public static List<string> Tablolar(Uygulama app)
+        => app.Db.Kolon("SELECT `name` FROM `sqlite_master` WHERE `type` = 'table' AND `name` NOT LIKE 'sqlite_%' AND `name` NOT LIKE 'cy_%' AND `name` NOT IN ('ayar', 'islem_kaydi') AND `name` NOT IN (SELECT `kalem` FROM `cy_kalem_tablo`) ORDER BY `name`")
+            .Select(Cevir.Metin).Where(t => app.Kimlik.Izin(t, "oku")).ToList();
+
+    private static void OkumaDenetle(Uygulama app, string tablo)
+    {
+        if (!app.Kimlik.Izin(tablo, "oku")) throw new Hata("Bu kayıtları görme yetkiniz yok (" + tablo + ").");
+    }
+
     /// <summary>List rows: Listele (with the table's ListeKosul), Sanal values, SatirRengi.</summary>
     public static List<ListeSatiri> Liste(Uygulama app, string tablo, object? filtre = null)
     {
+        OkumaDenetle(app, tablo);
         app.Davranis.SatirRenkleri.TryGetValue(tablo, out var renk);
         return app.Listele(tablo, Filtre(filtre), "`id` DESC")
             .Select(k => Hazirla(app, tablo, k))
@@ -43,12 +55,15 @@ public static class Kayitlar
     /// <summary>Record view: fields with option labels, Sanal values, offered documents and actions.</summary>
     public static KayitGorunumu Gorunum(Uygulama app, string tablo, long id)
     {
+        OkumaDenetle(app, tablo);
         var k = Hazirla(app, tablo, app.BulVeyaHata(tablo, id));
         var alanlar = k.Select(x => (x.Key, app.Goster(tablo, x.Key, x.Value))).ToList();
+        var kalem = KalemAlanlari(app, tablo);
+        var kalemler = kalem is { } kt ? app.Kalemler(tablo, id).Select(r => kt.Alanlar.Select(a => app.Goster(kt.Tablo, a, r[a])).ToArray()).ToList() : [];
         var islemler = app.Db.Satirlar("SELECT * FROM `cy_islem` WHERE `tablo` = ? ORDER BY `no`", tablo)
             .Where(i => !app.Davranis.IslemKosullari.TryGetValue((tablo, (int)i.Tam("no")), out var f) || f(k, app))
             .Select(i => ((int)i.Tam("no"), i.Metin("ad"), i.MetinVeyaNull("sayfa"))).ToList();
-        return new KayitGorunumu(k, alanlar, ArayuzUzantilari.SunulanBelgeler(app, tablo, k), islemler);
+        return new KayitGorunumu(k, alanlar, kalem?.Alanlar ?? [], kalemler, ArayuzUzantilari.SunulanBelgeler(app, tablo, k), islemler);
     }
 
     /// <summary>A new record's starting values: Varsayilan, then FormOnce with a null id.</summary>
@@ -71,4 +86,27 @@ public static class Kayitlar
     /// <summary>The writable columns of a table, as the form shows them.</summary>
     public static List<string> FormAlanlari(Uygulama app, string tablo)
         => app.Db.Kolonlar(tablo).Yazilir.Where(a => a is not ("id" or "olusturma" or "guncelleme" or "olusturan_id")).ToList();
+
+    /// <summary>The item table and the columns its grid edits (less the parent key); null when the table has no items.</summary>
+    public static (string Tablo, List<string> Alanlar)? KalemAlanlari(Uygulama app, string tablo)
+        => app.KalemTablosu(tablo) is { } kt ? (kt.Tablo, FormAlanlari(app, kt.Tablo).Where(a => a != kt.Bag).ToList()) : null;
+
+    /// <summary>A form's typed values as a record: blank is null, the rest trimmed.</summary>
+    private static Kayit Donustur(IEnumerable<KeyValuePair<string, string?>> metinler)
+    {
+        var k = new Kayit();
+        foreach (var (a, m) in metinler) k[a] = string.IsNullOrWhiteSpace(m) ? null : m.Trim();
+        return k;
+    }
+
+    /// <summary>
+    /// Saves what the form holds through app.Kaydet. Item rows carry their stored "id"; a row left blank
+    /// is not sent, so a removed row is deleted. Returns the id.
+    /// </summary>
+    public static long FormKaydet(Uygulama app, string tablo, long? id, IReadOnlyDictionary<string, string?> alanlar,
+        IEnumerable<IReadOnlyDictionary<string, string?>>? kalemler = null)
+    {
+        var kl = kalemler?.Where(r => r.Any(x => x.Key != "id" && !string.IsNullOrWhiteSpace(x.Value))).Select(Donustur).ToList();
+        return app.Kaydet(tablo, Donustur(alanlar), id, kl);
+    }
 }

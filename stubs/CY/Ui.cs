@@ -261,7 +261,7 @@ public static class Ui
     public static FrameworkElement Baglanti(string metin, Action tikla)
     {
         var t = new TextBlock { Text = metin, Foreground = Renk("mavi"), TextDecorations = TextDecorations.Underline, Cursor = System.Windows.Input.Cursors.Hand };
-        t.MouseLeftButtonUp += (_, _) => tikla();
+        t.MouseLeftButtonUp += (_, e) => { e.Handled = true; tikla(); };
         return t;
     }
     public static UIElement Segment(IEnumerable<(string Metin, bool Secili, Action Tikla)> secenekler)
@@ -285,13 +285,16 @@ public static class Ui
             g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             var zemin = new Border { Background = baslik ? Brushes.WhiteSmoke : cizgili && r % 2 == 0 ? Brushes.Transparent : new SolidColorBrush(Color.FromArgb(10, 0, 0, 0)) };
             if (indeks is int i && satirRengi?.Invoke(i) is string rk && Renk(rk) is SolidColorBrush b) zemin.Background = new SolidColorBrush(Color.FromArgb(40, b.Color.R, b.Color.G, b.Color.B));
-            if (indeks is int j && satir is not null) { zemin.Cursor = System.Windows.Input.Cursors.Hand; zemin.MouseLeftButtonUp += (_, _) => satir(j); }
+            Action? tikla = indeks is int j && satir is not null ? () => satir(j) : null;
+            if (tikla is not null) { zemin.Cursor = System.Windows.Input.Cursors.Hand; zemin.MouseLeftButtonUp += (_, _) => tikla(); }
             Grid.SetRow(zemin, r); Grid.SetColumnSpan(zemin, Math.Max(1, sutunlar.Length)); g.Children.Add(zemin);
             for (int c = 0; c < sutunlar.Length && c < hucreler.Length; c++)
             {
                 UIElement h = hucreler[c] as UIElement ?? Yazi(Cevir.Metin(hucreler[c]), kalin: baslik);
                 if (h is FrameworkElement f) { f.Margin = new Thickness(6, 3, 6, 3); if (sutunlar[c].SagaYasla) f.HorizontalAlignment = HorizontalAlignment.Right; }
                 if (sutunlar[c].Gizli) h.Visibility = Visibility.Collapsed;
+                // The cells lie over the background, so each one carries the row's click too.
+                if (tikla is not null) h.MouseLeftButtonUp += (_, _) => tikla();
                 Grid.SetRow(h, r); Grid.SetColumn(h, c); g.Children.Add(h);
             }
         }

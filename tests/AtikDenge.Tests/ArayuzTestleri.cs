@@ -108,4 +108,45 @@ public class ArayuzTestleri
         Assert.Equal(app.Db.DegerTam("SELECT COUNT(*) FROM `stok_hareket` WHERE `depo_alani_id` = ?", b1), hareketler.Count);
         Assert.All(hareketler, h => Assert.Equal(b1, h.Kayit.Tam("depo_alani_id")));
     }
+
+    [Fact]
+    public void Formdan_kapsam_satirlariyla_kaydedilen_lisans_ilk_tartimi_gecirir()
+    {
+        using var app = Baslat.Ac(new AtikDengeSektoru(), Ortam.Yol("bos"));
+        long cari = app.Kaydet("cari", new Kayit { ["unvan"] = "Yeni Müşteri", ["aktif"] = 1 });
+        long alan = app.Kaydet("depo_alani", new Kayit { ["kod"] = "A1", ["ad"] = "Açık saha", ["kapasite_ton"] = 100 });
+        app.KullaniciOlustur("Kantar", "kantar@yeni.local", "Sifre123", "kantar", "");
+        Dictionary<string, string?> Kapsam(string kod) => new() { ["atik_kodu_id"] = Ortam.Kod(app, kod).ToString(), ["islem_kodu"] = "R3", ["yillik_kapasite_ton"] = "500" };
+        long lisans = Kayitlar.FormKaydet(app, "belge", null,
+            new Dictionary<string, string?> { ["tur"] = "cevre_izin_lisans", ["belge_no"] = "CIL-1", ["baslangic"] = Tr.TarihEkle(Tr.Bugun(), -10), ["bitis"] = Tr.TarihEkle(Tr.Bugun(), 300) },
+            [Kapsam("15 01 01"), Kapsam("15 01 02"), new Dictionary<string, string?> { ["atik_kodu_id"] = " ", ["islem_kodu"] = null }]);
+        var g = Kayitlar.Gorunum(app, "belge", lisans);
+        Assert.Equal([Ortam.Kod(app, "15 01 01").ToString(), Ortam.Kod(app, "15 01 02").ToString()], g.Kalemler.Select(r => r[g.KalemAlanlari.IndexOf("atik_kodu_id")]));
+
+        Assert.True(app.Kimlik.GirisYap("kantar@yeni.local", "Sifre123"));
+        long IlkTartim(string kod) => app.Kaydet("tartim", new Kayit
+        {
+            ["yon"] = "giris", ["cari_id"] = cari, ["plaka"] = "41 KA 356", ["ilk_tartim_kg"] = 12000, ["ilk_tartim_zamani"] = Tr.Simdi(),
+            ["tartim_kaynagi"] = "elle", ["durum"] = "ilk_tartim_alindi", ["sabit_dara_kullan"] = 0,
+        }, null, [new Kayit { ["atik_kodu_id"] = Ortam.Kod(app, kod), ["islem_kodu"] = "R3", ["depo_alani_id"] = alan, ["ambalaj_tipi"] = "dokme" }]);
+        Assert.Equal("ilk_tartim_alindi", app.Bul("tartim", IlkTartim("15 01 02"))!.Metin("durum"));
+        Assert.Contains("kapsamında değil", Assert.Throws<Hata>(() => IlkTartim("15 01 03")).Message);
+    }
+
+    [Fact]
+    public void Listeler_okuma_iznine_uyar()
+    {
+        using var app = Ortam.DemoAc();
+        Assert.Contains("sistem_kullanici", Kayitlar.Tablolar(app));
+        Assert.True(app.Kimlik.GirisYap("portal@demo.local", "Demo1234"));
+        var tablolar = Kayitlar.Tablolar(app);
+        Assert.Contains("sefer", tablolar);
+        foreach (var tablo in new[] { "sozlesme", "sistem_kullanici" })
+        {
+            Assert.DoesNotContain(tablo, tablolar);
+            Assert.Throws<Hata>(() => Kayitlar.Liste(app, tablo));
+            Assert.Throws<Hata>(() => Kayitlar.Gorunum(app, tablo, 1));
+        }
+        Assert.NotEmpty(Kayitlar.Liste(app, "sefer"));
+    }
 }
