@@ -447,6 +447,7 @@ public static class KantarSayfasi
         void Yansit(object? s, EventArgs e) => gosterge.Dispatcher.BeginInvoke(new Action(Yansi));
         void Yansi()
         {
+            gosterge.Text = Atd.Kg(ind.SonAgirlik);
             if (ind.Durum == IndikatorDurum.Bagli)
             {
                 var durumPanel = new StackPanel

@@ -114,7 +114,7 @@ CREATE TABLE IF NOT EXISTS `arac` (
     `olusturma` TEXT, `guncelleme` TEXT, `olusturan_id` INTEGER);
 
 CREATE TABLE IF NOT EXISTS `sefer` (
-    `id` INTEGER PRIMARY KEY, `sefer_no` TEXT UNIQUE, `durum` TEXT, `talep_zamani` TEXT, `talep_kanali` TEXT, `cari_id` INTEGER,
+    `id` INTEGER PRIMARY KEY, `sefer_no` TEXT UNIQUE, `durum` TEXT DEFAULT 'talep', `talep_zamani` TEXT, `talep_kanali` TEXT, `cari_id` INTEGER,
     `planlanan_tarih` TEXT, `sira` INTEGER, `islem_turu` TEXT, `atik_kodu_id` INTEGER, `tahmini_kg` REAL, `ambalaj_tipi` TEXT,
     `arac_id` INTEGER, `sofor_id` INTEGER, `km_baslangic` INTEGER, `km_bitis` INTEGER, `zaman_araligi` TEXT, `alim_adresi` TEXT,
     `iptal_nedeni` TEXT, `sefer_ucreti` REAL, `uatf_no` TEXT,
@@ -154,6 +154,16 @@ INSERT OR IGNORE INTO `cy_gorunum` (`tablo`, `kalip`) VALUES
 -- Printed documents: the table they belong to and their title.
 INSERT OR IGNORE INTO `cy_belge` (`ad`, `tablo`, `baslik`) VALUES
     ('kantar-fisi', 'tartim', 'Kantar fişi'), ('kabul-belgesi', 'tartim', 'Atık kabul belgesi');
+
+-- Program settings (Ayarlar › Program ayarları): each key the code reads with SektorAyar*, with the code's default.
+INSERT OR IGNORE INTO `cy_ayar` (`anahtar`, `etiket`, `varsayilan`) VALUES
+    ('indikator_baud', 'İndikatör baud hızı', '9600'), ('indikator_kalip', 'İndikatör veri kalıbı (regex)', '([+-]?\d+(?:[.,]\d+)?)'),
+    ('kararlilik_esigi', 'Kararlılık eşiği (kg)', '20'), ('dara_gecerlilik_gun', 'Dara geçerlilik süresi (gün)', '90'),
+    ('kesinti_ust_sinir', 'Kesinti oranı üst sınırı (%)', '15'), ('kapasite_uyari', 'Lisans kapasitesi uyarı eşiği (%)', '80'),
+    ('ambalaj_kaynak_kontrol', 'Ambalaj atığında kaynak kontrolü (1/0)', '1'), ('negatif_stok_engel', 'Eksi stoku engelle (1/0)', '1'),
+    ('uatf_tolerans', 'UATF tolerans (%)', '2'), ('tehlikeli_bekleme_gun', 'Tehlikeli atık azami bekleme (gün)', '180'),
+    ('bekleme_uyari_gun', 'Azami bekleme yaklaşıyor uyarısı (kalan gün)', '30'), ('denge_esigi', 'İşleme partisi denge farkı eşiği (%)', '5'),
+    ('kds_son_gun', 'KDS son giriş günü (1–28)', '15');
 
 -- Record actions: tartim action 0 = second weighing on the kantar page.
 INSERT OR IGNORE INTO `cy_islem` (`tablo`, `no`, `ad`, `sayfa`) VALUES ('tartim', 0, 'İkinci tartım', 'kantar');

@@ -110,12 +110,39 @@ internal sealed class Kabuk(ArayuzSektoru sektor, Uygulama app) : IKabuk
     private Window AnaPencere()
     {
         var sekmeler = new TabControl();
-        var pano = Ui.Dikey(12, [.. app.Davranis.PanoOzeller.Values.Select(p => p(app) as UIElement)]);
-        sekmeler.Items.Add(new TabItem { Header = "Pano", Content = new ScrollViewer { Content = pano } });
-        foreach (var ad in app.Davranis.Sayfalar.Keys) sekmeler.Items.Add(new TabItem { Header = ad, Content = new ScrollViewer { Content = Ciz(app, "s:" + ad, new Dictionary<string, object?>()) } });
-        foreach (var ad in app.Davranis.Raporlar.Keys) sekmeler.Items.Add(new TabItem { Header = ad, Content = new ScrollViewer { Content = Ciz(app, "r:" + ad, new Dictionary<string, object?>()) } });
-        sekmeler.Items.Add(new TabItem { Header = "Listeler", Content = Ui.Dikey(6, [.. Kayitlar.Tablolar(app).Select(t => (UIElement)Ui.Baglanti(t, () => Liste(t, null)))]) });
+        // A tab is drawn anew each time it is selected, so that its figures follow the data.
+        void SeciliyiCiz() { if (sekmeler.SelectedItem is TabItem { Tag: Func<UIElement?> ciz } t) t.Content = new ScrollViewer { Content = ciz() }; }
+        sekmeler.SelectionChanged += (_, e) => { if (ReferenceEquals(e.OriginalSource, sekmeler)) SeciliyiCiz(); };
+        void Sekme(string baslik, Func<UIElement?> ciz) => sekmeler.Items.Add(new TabItem { Header = baslik, Tag = ciz });
+        Sekme("Pano", () => Ui.Dikey(12, [.. app.Davranis.PanoOzeller.Values.Select(p => p(app) as UIElement)]));
+        foreach (var ad in app.Davranis.Sayfalar.Keys) Sekme(ad, () => Ciz(app, "s:" + ad, new Dictionary<string, object?>()));
+        foreach (var ad in app.Davranis.Raporlar.Keys) Sekme(ad, () => Ciz(app, "r:" + ad, new Dictionary<string, object?>()));
+        Sekme("Listeler", () => Ui.Dikey(6, [.. Kayitlar.Tablolar(app).Select(t => (UIElement)Ui.Baglanti(t, () => Liste(t, null)))]));
+        if (app.Kimlik.Yonetici) Sekme("Ayarlar", AyarSekmesi);
+        sekmeler.SelectedIndex = 0;
+        if (sekmeler.SelectedItem is TabItem { Content: null }) SeciliyiCiz();
         return new Window { Title = sektor.Marka.Ad + " — " + (app.Ayar("firma_adi") ?? string.Empty), Width = 1280, Height = 860, Content = sekmeler };
+    }
+
+    /// <summary>Ayarlar › Program ayarları (manager): the company name and each program setting, saved with AyarYaz.</summary>
+    private UIElement AyarSekmesi()
+    {
+        var kutular = Kayitlar.Ayarlar(app).Select(a => (a.Anahtar, Kutu: Ui.Metin(a.Etiket + " (" + a.Anahtar + ")", a.Deger))).ToList();
+        return Ui.Dikey(8, [Ui.UstBaslik("Program ayarları"), .. kutular.Select(k => (UIElement)k.Kutu), Ui.Buton("Kaydet", "ana", null, () =>
+        {
+            Kayitlar.AyarlariKaydet(app, kutular.ToDictionary(k => k.Anahtar, k => k.Kutu.Deger));
+            app.Bildir("basari", "Ayarlar kaydedildi.");
+        })]);
+    }
+
+    /// <summary>A form input: the password box, a choice of the column's option labels, or a text box.</summary>
+    private (string Alan, UIElement Kutu, Func<string?> Deger) Girdi(string tablo, string alan, string? metin)
+    {
+        if (alan == Kayitlar.Sifre) { var p = new PasswordBox(); return (alan, Ui.Dikey(2, Ui.Yazi("şifre (boş bırakılırsa değişmez)"), p), () => p.Password); }
+        var secenekler = Kayitlar.Secenekler(app, tablo, alan);
+        if (secenekler.Count > 0) { var s = Ui.Secim(alan, secenekler.Select(o => new SecimOgesi(o.Deger, o.Etiket)), metin, "—"); return (alan, s, () => s.SeciliDeger); }
+        var m = Ui.Metin(alan, metin);
+        return (alan, m, () => m.Deger);
     }
 
     public void Liste(string tablo, object? filtre)
@@ -161,18 +188,18 @@ internal sealed class Kabuk(ArayuzSektoru sektor, Uygulama app) : IKabuk
     /// <summary>The form window: one input per writable column and, for a table with items, a grid of them; the id when saved.</summary>
     private long? Form(string tablo, long? id, Kayit baslangic)
     {
-        var girdiler = Kayitlar.FormAlanlari(app, tablo).Select(a => (Alan: a, Kutu: Ui.Metin(a, Cevir.Metin(baslangic[a])))).ToList();
+        var girdiler = Kayitlar.FormMetinleri(app, tablo, baslangic, Kayitlar.FormAlanlari(app, tablo)).Select(x => Girdi(tablo, x.Key, x.Value)).ToList();
         var kalem = Kayitlar.KalemAlanlari(app, tablo);
         // The stored items keep their id; one blank row adds an item.
         var satirlar = kalem is { } kt
             ? (id is long i ? app.Kalemler(tablo, i) : []).Append(new Kayit())
-                .Select(k => (Id: k.MetinVeyaNull("id"), Kutular: kt.Alanlar.Select(a => new TextBox { Text = Cevir.Metin(k[a]), MinWidth = 80 }).ToArray())).ToList()
+                .Select(k => (Id: k.MetinVeyaNull("id"), Kutular: Kayitlar.FormMetinleri(app, kt.Tablo, k, kt.Alanlar).Select(x => new TextBox { Text = x.Value, MinWidth = 80 }).ToArray())).ToList()
             : [];
         long? kaydedilen = null;
         Window? w = null;
         var kaydet = Ui.Buton("Kaydet", "ana", null, () =>
         {
-            var alanlar = girdiler.ToDictionary(g => g.Alan, g => g.Kutu.Deger);
+            var alanlar = girdiler.ToDictionary(g => g.Alan, g => g.Deger());
             var kalemler = kalem is { } kt ? satirlar.Select(s => (IReadOnlyDictionary<string, string?>)kt.Alanlar.Zip(s.Kutular, (a, k) => (a, (string?)k.Text)).Append(("id", s.Id)).ToDictionary()).ToList() : null;
             long yeni = 0;
             if (KayitIslemleri.Dene(app, () => yeni = Kayitlar.FormKaydet(app, tablo, id, alanlar, kalemler))) { kaydedilen = yeni; KayitIslemleri.Duyur(tablo, yeni); w!.Close(); }

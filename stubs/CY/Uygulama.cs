@@ -50,6 +50,7 @@ public sealed class Uygulama : IDisposable
         CREATE TABLE IF NOT EXISTS `cy_gorunum` (`tablo` TEXT PRIMARY KEY, `kalip` TEXT);
         CREATE TABLE IF NOT EXISTS `cy_izin` (`rol` TEXT, `tablo` TEXT, `islem` TEXT, PRIMARY KEY (`rol`, `tablo`, `islem`));
         CREATE TABLE IF NOT EXISTS `cy_belge` (`ad` TEXT PRIMARY KEY, `tablo` TEXT, `baslik` TEXT);
+        CREATE TABLE IF NOT EXISTS `cy_ayar` (`anahtar` TEXT PRIMARY KEY, `etiket` TEXT, `varsayilan` TEXT);
         CREATE TABLE IF NOT EXISTS `cy_islem` (`tablo` TEXT, `no` INTEGER, `ad` TEXT, `sayfa` TEXT, PRIMARY KEY (`tablo`, `no`));
         """;
 

@@ -149,4 +149,47 @@ public class ArayuzTestleri
         }
         Assert.NotEmpty(Kayitlar.Liste(app, "sefer"));
     }
+
+    [Fact]
+    public void Form_varsayilanlarla_acilir_turkce_sayi_tarih_ve_sifreyi_cevirir()
+    {
+        using var app = Ortam.DemoAc();
+        Dictionary<string, string?> Form(string tablo) => Kayitlar.FormMetinleri(app, tablo, Kayitlar.YeniKayit(app, tablo), Kayitlar.FormAlanlari(app, tablo));
+        var cari = Form("cari");
+        cari["unvan"] = "Yeni Geri Dönüşüm Ltd.";
+        long c = Kayitlar.FormKaydet(app, "cari", null, cari);
+        Assert.Contains(app.Listele("cari", new Kosul { ["aktif"] = 1 }), k => k.Id == c);
+        Assert.Equal("talep", Form("sefer")["durum"]);
+
+        var h = Form("cari_hareket");
+        (h["cari_id"], h["tur"], h["tutar"], h["tarih"]) = (c.ToString(), "tahsilat", "1.250,50", "31.12.2026");
+        var hk = app.Bul("cari_hareket", Kayitlar.FormKaydet(app, "cari_hareket", null, h))!;
+        Assert.Equal((1250.5m, "2026-12-31", 1250.5m), (hk.Ondalik("tutar"), hk.Metin("tarih"), hk.Ondalik("alacak")));
+        Assert.Equal("1250,5", Kayitlar.FormMetinleri(app, "cari_hareket", hk, ["tutar"])["tutar"]);
+
+        var u = Form("sistem_kullanici");
+        Assert.DoesNotContain("sifre_hash", u.Keys);
+        (u["ad"], u["eposta"], u["rol"], u[Kayitlar.Sifre]) = ("Ayşe", "ayse@yeni.local", "kantar", "Gizli123");
+        long uid = Kayitlar.FormKaydet(app, "sistem_kullanici", null, u);
+        var duzelt = Kayitlar.FormMetinleri(app, "sistem_kullanici", Kayitlar.FormVerisi(app, "sistem_kullanici", uid), u.Keys);
+        duzelt["ad"] = "Ayşe K.";
+        Kayitlar.FormKaydet(app, "sistem_kullanici", uid, duzelt);
+        Assert.True(app.Kimlik.GirisYap("ayse@yeni.local", "Gizli123"));
+        Assert.Equal("Ayşe K.", app.KullaniciAdi(uid));
+    }
+
+    [Fact]
+    public void Ayarlar_kodun_varsayilanlarini_gosterir_ve_kaydeder_islem_kaydi_listelenir()
+    {
+        using var app = Ortam.DemoAc();
+        var ayarlar = Kayitlar.Ayarlar(app).ToDictionary(a => a.Anahtar, a => a.Deger);
+        Assert.Equal(("9600", "2", app.Ayar("firma_adi")), (ayarlar["indikator_baud"], ayarlar["uatf_tolerans"], ayarlar["firma_adi"]));
+        Kayitlar.AyarlariKaydet(app, new Dictionary<string, string?> { ["uatf_tolerans"] = "2,5", ["negatif_stok_engel"] = "0" });
+        Assert.Equal((2.5m, 0L), (app.SektorAyarOndalik("uatf_tolerans", 2), app.SektorAyarTam("negatif_stok_engel", 1)));
+        Assert.Equal("2,5", Kayitlar.Ayarlar(app).Single(a => a.Anahtar == "uatf_tolerans").Deger);
+
+        long cari = app.Kaydet("cari", new Kayit { ["unvan"] = "Günlüğe yazılan" });
+        Assert.Contains("islem_kaydi", Kayitlar.Tablolar(app));
+        Assert.Contains(Kayitlar.Liste(app, "islem_kaydi"), r => (r.Kayit.Metin("tablo"), r.Kayit.Tam("kayit_id")) == ("cari", cari));
+    }
 }
