@@ -72,7 +72,7 @@ public static class Kayitlar
     public static Kayit YeniKayit(Uygulama app, string tablo)
     {
         var k = new Kayit();
-        foreach (var (alan, kolon) in Kolonlar(app, tablo))
+        foreach (var (alan, kolon) in app.Db.KolonBilgisi(tablo))
             if (Varsayilan(kolon.MetinVeyaNull("dflt_value")) is { } d) k[alan] = d;
         if (app.Davranis.Varsayilanlar.TryGetValue(tablo, out var v)) foreach (var (alan, f) in v) k[alan] = f(app);
         if (app.Davranis.FormOnceler.TryGetValue(tablo, out var fo)) foreach (var f in fo) f(k, app, null);
@@ -94,10 +94,6 @@ public static class Kayitlar
     public static List<string> FormAlanlari(Uygulama app, string tablo)
         => app.Db.Kolonlar(tablo).Yazilir.Where(a => a is not ("id" or "olusturma" or "guncelleme" or "olusturan_id"))
             .Select(a => a == "sifre_hash" ? Sifre : a).ToList();
-
-    /// <summary>A table's columns (PRAGMA table_xinfo: type, default) by name.</summary>
-    private static Dictionary<string, Kayit> Kolonlar(Uygulama app, string tablo)
-        => app.Db.Satirlar("PRAGMA table_xinfo(" + app.Db.Q(tablo) + ")").ToDictionary(r => r.Metin("name"), StringComparer.Ordinal);
 
     /// <summary>A column of numeric affinity (SQLite's rules: INT, REAL, FLOA, DOUB, NUM, DEC in its type).</summary>
     private static bool Sayisal(Kayit? kolon) => kolon is not null && Regex.IsMatch(kolon.Metin("type"), "INT|REAL|FLOA|DOUB|NUM|DEC", RegexOptions.IgnoreCase);
@@ -131,7 +127,7 @@ public static class Kayitlar
     /// <summary>The form's text for each of the given columns of a record (the password is never shown).</summary>
     public static Dictionary<string, string?> FormMetinleri(Uygulama app, string tablo, Kayit kayit, IEnumerable<string> alanlar)
     {
-        var kolonlar = Kolonlar(app, tablo);
+        var kolonlar = app.Db.KolonBilgisi(tablo);
         return alanlar.ToDictionary(a => a, a => Metin(Sayisal(kolonlar.GetValueOrDefault(a)), kayit[a]), StringComparer.Ordinal);
     }
 
@@ -163,9 +159,9 @@ public static class Kayitlar
     public static long FormKaydet(Uygulama app, string tablo, long? id, IReadOnlyDictionary<string, string?> alanlar,
         IEnumerable<IReadOnlyDictionary<string, string?>>? kalemler = null)
     {
-        var kolonlar = KalemAlanlari(app, tablo) is { } kt ? Kolonlar(app, kt.Tablo) : [];
+        var kolonlar = KalemAlanlari(app, tablo) is { } kt ? app.Db.KolonBilgisi(kt.Tablo) : [];
         var kl = kalemler?.Where(r => r.Any(x => x.Key != "id" && !string.IsNullOrWhiteSpace(x.Value))).Select(r => Donustur(kolonlar, r)).ToList();
-        return app.Kaydet(tablo, Donustur(Kolonlar(app, tablo), alanlar), id, kl);
+        return app.Kaydet(tablo, Donustur(app.Db.KolonBilgisi(tablo), alanlar), id, kl);
     }
 
     /// <summary>The settings tab: the company name, then each program setting (cy_ayar) with its stored value or the code's default.</summary>

@@ -11,6 +11,7 @@ public sealed class Veritabani : IDisposable
     private readonly SqliteConnection baglanti;
     private int noktaSayaci;
     private readonly Dictionary<string, (HashSet<string> Tum, HashSet<string> Yazilir)> kolonlar = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, Dictionary<string, Kayit>> kolonBilgisi = new(StringComparer.Ordinal);
 
     public Veritabani(string yol)
     {
@@ -67,6 +68,7 @@ public sealed class Veritabani : IDisposable
         k.CommandText = sql;
         k.ExecuteNonQuery();
         kolonlar.Clear();
+        kolonBilgisi.Clear();
     }
 
     public List<Kayit> Satirlar(string sql, params object?[] p)
@@ -150,11 +152,16 @@ public sealed class Veritabani : IDisposable
     {
         if (kolonlar.TryGetValue(tablo, out var k)) return k;
         HashSet<string> tum = new(StringComparer.Ordinal), yazilir = new(StringComparer.Ordinal);
-        foreach (var r in Satirlar("PRAGMA table_xinfo(" + Q(tablo) + ")"))
+        foreach (var r in KolonBilgisi(tablo).Values)
         {
             tum.Add(r.Metin("name"));
             if (r.Tam("hidden") == 0) yazilir.Add(r.Metin("name"));
         }
         return kolonlar[tablo] = (tum, yazilir);
     }
+
+    /// <summary>Each column's PRAGMA table_xinfo row (name, type, dflt_value, hidden) by name.</summary>
+    public Dictionary<string, Kayit> KolonBilgisi(string tablo)
+        => kolonBilgisi.TryGetValue(tablo, out var b) ? b
+            : kolonBilgisi[tablo] = Satirlar("PRAGMA table_xinfo(" + Q(tablo) + ")").ToDictionary(r => r.Metin("name"), StringComparer.Ordinal);
 }
