@@ -1,6 +1,5 @@
 // Stand-in for the CY framework (CY.Arayuz): the non-WPF part of the shell's list, record view and
 // form windows, so that it runs in tests. Written from shared/DESIGN.md; not the original framework.
-using System.Globalization;
 using System.Text.RegularExpressions;
 using CY.Veri;
 
@@ -110,13 +109,13 @@ public static class Kayitlar
 
     /// <summary>
     /// A typed value as stored: blank is null; in a numeric column a number typed the Turkish way ("1.250,50")
-    /// is that number; dd.MM.yyyy (with or without a time) is yyyy-MM-dd (with its time); else the trimmed text.
+    /// is that number (see <see cref="Tr.SayiOku"/>); dd.MM.yyyy (with or without a time) is yyyy-MM-dd (with its time); else the trimmed text.
     /// </summary>
     private static object? Deger(bool sayisal, string? metin)
     {
         if (string.IsNullOrWhiteSpace(metin)) return null;
         string s = metin.Trim();
-        if (sayisal && decimal.TryParse(s, NumberStyles.Number, Tr.Kultur, out var x)) return Sayi(x);
+        if (sayisal && Tr.SayiOku(s) is decimal x) return Sayi(x);
         return TrTarih.IsMatch(s) && Cevir.Tarih(s) is DateTime t ? Cevir.Metin(t) : s;
     }
 

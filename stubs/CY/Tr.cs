@@ -16,6 +16,19 @@ public static class Tr
 
     public static string SayiKisa(decimal x, int basamak) => x.ToString("#,0." + new string('#', Math.Max(0, basamak)), Kultur);
     public static string SayiBicim(decimal x, int basamak) => x.ToString("N" + Math.Max(0, basamak), Kultur);
+    private static readonly Regex BinlikNoktali = new(@"^-?\d{1,3}(\.\d{3})+(,\d+)?$");
+
+    /// <summary>
+    /// A typed number: a dot groups thousands only when it groups the digits by threes ("1.234.567,8", "1.500");
+    /// otherwise it is the decimal point ("1.5"); a comma is the decimal point. Null when it is no number.
+    /// </summary>
+    public static decimal? SayiOku(string? metin)
+    {
+        string s = (metin ?? string.Empty).Trim().Replace(" ", string.Empty, StringComparison.Ordinal).Replace("\u00A0", string.Empty, StringComparison.Ordinal);
+        if (BinlikNoktali.IsMatch(s)) s = s.Replace(".", string.Empty, StringComparison.Ordinal);
+        return decimal.TryParse(s.Replace(',', '.'), NumberStyles.Number & ~NumberStyles.AllowThousands, Inv, out var x) ? x : null;
+    }
+
     public static string ParaBicim(object? tutar, string simge) => Cevir.Ondalik(tutar).ToString("N2", Kultur) + " " + simge;
 
     public static string TarihBicim(object? tarih) => Cevir.Tarih(tarih)?.ToString("dd.MM.yyyy", Inv) ?? Cevir.Metin(tarih);

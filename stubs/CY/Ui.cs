@@ -90,8 +90,7 @@ public class SayiAlani : EtiketliAlan
     {
         get
         {
-            var s = Kutu.Text.Trim().Replace(".", string.Empty, StringComparison.Ordinal).Replace(',', '.');
-            if (!decimal.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var x)) return null;
+            if (Tr.SayiOku(Kutu.Text) is not decimal x) return null;
             return Math.Min(max ?? x, Math.Max(min ?? x, x));
         }
         set => Kutu.Text = value is null ? string.Empty : SabitBasamak ? Tr.SayiBicim(value.Value, Basamak) : Tr.SayiKisa(value.Value, Basamak);

@@ -161,11 +161,14 @@ public class ArayuzTestleri
         Assert.Contains(app.Listele("cari", new Kosul { ["aktif"] = 1 }), k => k.Id == c);
         Assert.Equal("talep", Form("sefer")["durum"]);
 
-        var h = Form("cari_hareket");
-        (h["cari_id"], h["tur"], h["tutar"], h["tarih"]) = (c.ToString(), "tahsilat", "1.250,50", "31.12.2026");
-        var hk = app.Bul("cari_hareket", Kayitlar.FormKaydet(app, "cari_hareket", null, h))!;
-        Assert.Equal((1250.5m, "2026-12-31", 1250.5m), (hk.Ondalik("tutar"), hk.Metin("tarih"), hk.Ondalik("alacak")));
-        Assert.Equal("1250,5", Kayitlar.FormMetinleri(app, "cari_hareket", hk, ["tutar"])["tutar"]);
+        foreach (var (yazi, sayi) in new[] { ("1.250,50", 1250.5m), ("1250.50", 1250.5m), ("2.5", 2.5m) })
+        {
+            var h = Form("cari_hareket");
+            (h["cari_id"], h["tur"], h["tutar"], h["tarih"]) = (c.ToString(), "tahsilat", yazi, "31.12.2026");
+            var hk = app.Bul("cari_hareket", Kayitlar.FormKaydet(app, "cari_hareket", null, h))!;
+            Assert.Equal((sayi, "2026-12-31", sayi), (hk.Ondalik("tutar"), hk.Metin("tarih"), hk.Ondalik("alacak")));
+            Assert.Equal(sayi.ToString("0.##", Tr.Kultur), Kayitlar.FormMetinleri(app, "cari_hareket", hk, ["tutar"])["tutar"]);
+        }
 
         var u = Form("sistem_kullanici");
         Assert.DoesNotContain("sifre_hash", u.Keys);
