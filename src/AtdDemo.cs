@@ -82,7 +82,7 @@ public static class AtdDemo
         app.Kaydet("atik_kodu", new Kayit { ["aktif"] = 0 }, d.Kod("20 03 01"), null, Sessiz);
 
         // ------------------ Depo alanları ------------------
-        // (kod, ad, tur, kapasite ton, tehlikeli, son yangın kontrolü gün ofseti)
+        // (kod, ad, tur, kapasite ton, tehlikeli, son yangın kontrolünden bu yana gün)
         foreach ((string kod, string ad, string tur, int kapasiteTon, int tehlikeli, int yangiGun) in new[]
         {
             ("A1", "Kabul sahası — karışık ambalaj", "acik_saha", 25, 0, 40),
@@ -98,7 +98,7 @@ public static class AtdDemo
             {
                 ["kod"] = kod, ["ad"] = ad, ["tur"] = tur, ["kapasite_ton"] = kapasiteTon,
                 ["tehlikeli_uygun"] = tehlikeli, ["sizinti_onlemi_var"] = tehlikeli,
-                ["yangin_kontrol_tarihi"] = Gun(yangiGun), ["aktif"] = 1,
+                ["yangin_kontrol_tarihi"] = Gun(-yangiGun), ["aktif"] = 1,
             }, null, null, Sessiz);
 
         // ------------------ Çıkış ürünleri ------------------
