@@ -410,8 +410,7 @@ public static class Atd
                     }
                     else if (durum == "tamamlandi" && lis.Ondalik("yillik_kapasite_ton") > 0)
                     {
-                        long b = kod.Id;
-                        string anah = b.ToString(Inv) + "|" + islem;
+                        string anah = kod.Id.ToString(Inv) + "|" + islem;
                         // The yearly total is read from the database once for each waste code and
                         // process, leaving out this slip. Later items in the same slip are then
                         // added in memory, so two items with the same code and process are counted
@@ -493,11 +492,11 @@ public static class Atd
                     // When the slip is edited, its own existing movements are left out, so the old
                     // outgoing amount is not deducted twice.
                     var haric = eski is not null ? new Dictionary<string, object?> { ["tartim_id"] = eski.Id } : null;
-                    decimal var = Stok(app, atik, urun, alan, haric);
+                    decimal mevcut = Stok(app, atik, urun, alan, haric);
                     // Stock may go down to 0.5 kg below zero. This leaves room for rounding
                     // differences across movements rounded to 0.1 kg.
-                    if (var - istenen < -0.5m)
-                        throw new Hata("Stok yetersiz: " + KalemAdi(app, atik, urun) + " — " + app.GorunumAdi("depo_alani", alan) + " alanında " + Kg(var) + " var, çıkış " + Kg(istenen) + ".");
+                    if (mevcut - istenen < -0.5m)
+                        throw new Hata("Stok yetersiz: " + KalemAdi(app, atik, urun) + " — " + app.GorunumAdi("depo_alani", alan) + " alanında " + Kg(mevcut) + " var, çıkış " + Kg(istenen) + ".");
                 }
             }
         }
@@ -1037,8 +1036,7 @@ public static class Atd
         string basS = bas.ToString("yyyy-MM-dd", Inv);
         // The last day is the day before the first day of the next month, which handles February
         // and leap years.
-        DateTime bitD = bas.AddMonths(1); bitD = bitD.AddDays(-1);
-        string bitS = bitD.ToString("yyyy-MM-dd", Inv);
+        string bitS = bas.AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd", Inv);
         return (basS, bitS);
     }
 
@@ -1076,8 +1074,8 @@ public static class Atd
     /// <summary>Stok hareketi satırı ekler (miktarlar 0,1 kg'a yuvarlanır).</summary>
     public static void HareketEkle(Uygulama app, Kayit h)
     {
-        string şimdi = Tr.Simdi();
-        string t = h.MetinVeyaNull("tarih") ?? şimdi;
+        string simdi = Tr.Simdi();
+        string t = h.MetinVeyaNull("tarih") ?? simdi;
         // A date with no time gets noon, and a time with no seconds gets ":00". This keeps later
         // [..10] and [..7] slices and string comparisons working.
         if (t.Length == 10) t += " 12:00:00"; else if (t.Length == 16) t += ":00";
@@ -1105,8 +1103,8 @@ public static class Atd
         kayit["donem"] = t[..7];
         kayit["kilitli"] = 0;
         kayit["aciklama"] = h["aciklama"];
-        kayit["olusturma"] = şimdi;
-        kayit["guncelleme"] = şimdi;
+        kayit["olusturma"] = simdi;
+        kayit["guncelleme"] = simdi;
         kayit["olusturan_id"] = app.Kimlik.KullaniciId;
         app.Db.Ekle("stok_hareket", kayit);
     }
@@ -1377,9 +1375,9 @@ public static class Atd
                 if (app.SektorAyarTam("negatif_stok_engel", 1) != 0)
                 {
                     var haric = eski is not null ? new Dictionary<string, object?> { ["isleme_parti_id"] = eski.Id } : null;
-                    decimal var = Stok(app, atik, null, alan, haric);
-                    if (var - istenen < -0.5m)
-                        throw new Hata("Stok yetersiz: " + KalemAdi(app, atik, null) + " — " + app.GorunumAdi("depo_alani", alan) + " alanında " + Kg(var) + " var, girdi " + Kg(istenen) + ".");
+                    decimal mevcut = Stok(app, atik, null, alan, haric);
+                    if (mevcut - istenen < -0.5m)
+                        throw new Hata("Stok yetersiz: " + KalemAdi(app, atik, null) + " — " + app.GorunumAdi("depo_alani", alan) + " alanında " + Kg(mevcut) + " var, girdi " + Kg(istenen) + ".");
                 }
             }
         }
@@ -1479,8 +1477,8 @@ public static class Atd
         if (cik > gir && app.SektorAyarTam("negatif_stok_engel", 1) != 0)
         {
             var haric = eski is not null ? new Dictionary<string, object?> { ["id"] = eski.Id } : null;
-            decimal var = Stok(app, h["atik_kodu_id"], h["urun_id"], h["depo_alani_id"], haric);
-            if (var - (cik - gir) < -0.05m) throw new Hata("Bu hareket stoğu eksiye düşürür: alanda " + Kg(var) + " var.");
+            decimal mevcut = Stok(app, h["atik_kodu_id"], h["urun_id"], h["depo_alani_id"], haric);
+            if (mevcut - (cik - gir) < -0.05m) throw new Hata("Bu hareket stoğu eksiye düşürür: alanda " + Kg(mevcut) + " var.");
         }
 
         string t = h.Metin("tarih");
@@ -1935,7 +1933,7 @@ public static class Atd
     }
 
     public static DateTime GecenAyBasi() => Saat.Bugun.AddDays(1 - Saat.Bugun.Day).AddMonths(-1);
-    public static string Duz(long n) => n.ToString(System.Globalization.CultureInfo.InvariantCulture);
+    public static string Duz(long n) => n.ToString(Inv);
 
     /// <summary>İki alan değeri metin ya da sayı olarak aynı mı.</summary>
     private static bool AyniAlan(object? e, object? y)
