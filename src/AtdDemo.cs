@@ -83,7 +83,7 @@ public static class AtdDemo
 
         // ------------------ Depo alanları ------------------
         // (kod, ad, tur, kapasite ton, tehlikeli, son yangın kontrolünden bu yana gün)
-        foreach ((string kod, string ad, string tur, int kapasiteTon, int tehlikeli, int yangiGun) in new[]
+        foreach ((string kod, string ad, string tur, int kapasiteTon, int tehlikeli, int yanginGun) in new[]
         {
             ("A1", "Kabul sahası — karışık ambalaj", "acik_saha", 25, 0, 40),
             ("A2", "Kağıt-karton kabul bölmesi", "kapali_depo", 40, 0, 75),
@@ -98,7 +98,7 @@ public static class AtdDemo
             {
                 ["kod"] = kod, ["ad"] = ad, ["tur"] = tur, ["kapasite_ton"] = kapasiteTon,
                 ["tehlikeli_uygun"] = tehlikeli, ["sizinti_onlemi_var"] = tehlikeli,
-                ["yangin_kontrol_tarihi"] = Gun(-yangiGun), ["aktif"] = 1,
+                ["yangin_kontrol_tarihi"] = Gun(-yanginGun), ["aktif"] = 1,
             }, null, null, Sessiz);
 
         // ------------------ Çıkış ürünleri ------------------
@@ -463,9 +463,7 @@ public static class AtdDemo
         // With a single line the brüt pay is dropped, so the whole net weight of the outgoing
         // weighing belongs to that line rather than a stated share.
         if (kalemler.Count == 1) kalemler[0].Remove("brut_pay_kg"); // tek kalem: NET tamamen ona aittir
-        return Tartım();
-
-        long Tartım() => Tartim(d, new Kayit
+        return Tartim(d, new Kayit
         {
             ["yon"] = "cikis", ["cari_id"] = cariId, ["plaka"] = plaka,
             ["ilk_tartim_kg"] = dara, ["ilk_tartim_zamani"] = ilk,
@@ -518,7 +516,7 @@ public static class AtdDemo
         // Declarations go in litres only when the waste is measured in litres and has a positive
         // density. Otherwise they stay in kg, which also avoids dividing by zero.
         bool hacim = atik.Metin("olcu_birimi") == "litre" && atik.Ondalik("yogunluk_kg_l") > 0;
-        var ord = DateTime.ParseExact(tartim.Metin("tarih"), "yyyy-MM-dd", Inv).ToString("yyyyMMdd", Inv) + "-1730";
+        var aktarmaPartisi = DateTime.ParseExact(tartim.Metin("tarih"), "yyyy-MM-dd", Inv).ToString("yyyyMMdd", Inv) + "-1730";
         app.Kaydet("uatf_kayit", Birlesik(veri, new Kayit
         {
             ["uatf_no"] = no,
@@ -528,7 +526,7 @@ public static class AtdDemo
             ["beyan_miktar"] = hacim ? Yuvarla(beyan / atik.Ondalik("yogunluk_kg_l"), 0) : beyan,
             ["birim"] = hacim ? "litre" : "kg", ["tesis_kabul_kg"] = onay ? kabul : null,
             ["motat_durum"] = onay ? "tesis_onayladi" : "teslim_edildi",
-            ["kaynak"] = "excel_ice_aktarim", ["ice_aktarma_partisi"] = ord,
+            ["kaynak"] = "excel_ice_aktarim", ["ice_aktarma_partisi"] = aktarmaPartisi,
         }), null, null, Sessiz);
     }
 
@@ -600,9 +598,9 @@ public static class AtdDemo
             new Kaynak("bireysel", new[] { new KalemTanim("15 01 04", "E1") }, 400, 600, 19, 9, new[] { "41 MA 077" }),
         };
 
-        var sons = new Dictionary<int, int>();
+        var gelisler = new Dictionary<int, int>();
         int uatfNo = 4500;
-        var bugunkular = new List<(long id, string uatf, string cariAnahtar, int kalemSayisi)>();
+        var bugunkular = new List<(long id, string uatf, string cariAnahtar, int gelisSayisi)>();
         (long id, string no)? uatfsiz = null;
         int gun = -1;
 
@@ -622,11 +620,11 @@ public static class AtdDemo
                 // The municipality and the print shop get no completed intake today, because Bugun
                 // records their trucks as still waiting for the second weighing.
                 if (fark == 0 && k.Cari is "belediye" or "matbaa") continue;
-                // sons counts visits per source index rather than per partner, so the two "gebze"
+                // gelisler counts visits per source index rather than per partner, so the two "gebze"
                 // and two "servis" sources each keep their own sequence. The special cases further
                 // down test these per-source counts.
-                sons[i] = (sons.TryGetValue(i, out int onceki) ? onceki : 0) + 1;
-                int sayi = sons[i];
+                gelisler[i] = (gelisler.TryGetValue(i, out int onceki) ? onceki : 0) + 1;
+                int sayi = gelisler[i];
                 long net = Demo.Sayi(k.Min, k.Max);
                 string? arac = k.Arac;
                 // Each source on a day takes the next hour slot starting at 08. It is capped at
@@ -679,8 +677,8 @@ public static class AtdDemo
                     kayitEk["elle_giris_nedeni"] = "İndikatör seri kablosu arızalı, servis bekleniyor";
                 }
                 // Gebze'nin ikinci tehlikeli atık alımı e-UATF'siz, yönetici onayıyla kabul edilir
-                bool gecIseleme = k.Cari == "gebze" && k.Kalemler[0].Kod == "15 01 10*" && sayi == 2;
-                if (gecIseleme)
+                bool gecUatf = k.Cari == "gebze" && k.Kalemler[0].Kod == "15 01 10*" && sayi == 2;
+                if (gecUatf)
                 {
                     kalemler[0].Remove("uatf_no");
                     kayitEk["yonetici_onayi"] = 1;
@@ -689,7 +687,7 @@ public static class AtdDemo
                 long tartimId = Giris(d, g, saat, d.Cari[k.Cari], plaka, kalemler, net, kayitEk);
                 if (adrTane)
                 {
-                    if (gecIseleme)
+                    if (gecUatf)
                     {
                         uatfNo++;
                         uatfsiz = (tartimId, Yil(g) + "-41-" + uatfNo.ToString("0000000", Inv));
@@ -817,7 +815,7 @@ public static class AtdDemo
     // =================================================================
     //  Bugün: açık durumlar
     // =================================================================
-    private static void Bugun(Uygulama app, Durum d, List<(long id, string uatf, string cariAnahtar, int adrSayi)> uatfListe,
+    private static void Bugun(Uygulama app, Durum d, List<(long id, string uatf, string cariAnahtar, int gelisSayisi)> uatfListe,
                               (long id, string no)? uatfsizKayit, int uatfNo)
     {
         string g = Gun(0);
@@ -991,12 +989,12 @@ public static class AtdDemo
             }
         }
         // Gider pusulası
-        decimal ap = Atd.CariBakiye(app, d.Cari["bireysel"]);
-        if (ap < -100)
+        decimal bireyselBakiye = Atd.CariBakiye(app, d.Cari["bireysel"]);
+        if (bireyselBakiye < -100)
             app.Kaydet("cari_hareket", new Kayit
             {
                 ["tarih"] = Gun(-3), ["cari_id"] = d.Cari["bireysel"], ["tur"] = "gider_pusulasi",
-                ["tutar"] = Yuvarla(-ap, 2), ["odeme_sekli"] = "nakit", ["belge_no"] = "GP-2026-0" + Demo.Sayi(100, 999),
+                ["tutar"] = Yuvarla(-bireyselBakiye, 2), ["odeme_sekli"] = "nakit", ["belge_no"] = "GP-2026-0" + Demo.Sayi(100, 999),
                 ["aciklama"] = "Metal ambalaj alımı, gider pusulası verisi",
             }, null, null, Sessiz);
         // Açılış devri
@@ -1010,22 +1008,22 @@ public static class AtdDemo
     /// <summary>Önceki dönemin beyanı kilitlenir, sonraki dönem kontrol edilmiş durumda bırakılır.</summary>
     private static void Donemler(Uygulama app, Durum d)
     {
-        const int izin = 120, anma = 200, toz = 80;
+        const int karisikFazlasi = 120, okbAltSinir = 200, okbEksigi = 80;
         // Önceki dönem: beyan hesaplanır → kontrol edildi → sisteme girildi → kilitlendi.
         DateTime gecenAy = Atd.GecenAyBasi().AddMonths(-1);
         // The previous period is the month before GecenAyBasi, and the next one is GecenAyBasi's
         // own month.
         long bId = Atd.BeyanKaydet(app, gecenAy.Year, gecenAy.Month);
         var kalemler = new List<Kayit>();
-        long oli = d.Urun["OKB"];
+        long okb = d.Urun["OKB"];
         foreach (Kayit r in app.Kalemler("beyan_donem", bId))
         {
             // Lines with 1 kg or less of period-end stock get no count; the others are rounded to
             // whole kg.
             decimal? sayim = r.Ondalik("donem_sonu_kg") > 1 ? Yuvarla(r.Ondalik("donem_sonu_kg"), 0) : null;
             // Sayım farkları: karışık ambalajda +120 kg, 200 kg üstü OKB'de −80 kg
-            if (sayim != null && r.Tam("atik_kodu_id") == d.Kod("15 01 06") && r.Bos("urun_id")) sayim += izin;
-            if (sayim != null && r.Tam("urun_id") == oli && sayim > anma) sayim -= toz;
+            if (sayim != null && r.Tam("atik_kodu_id") == d.Kod("15 01 06") && r.Bos("urun_id")) sayim += karisikFazlasi;
+            if (sayim != null && r.Tam("urun_id") == okb && sayim > okbAltSinir) sayim -= okbEksigi;
             kalemler.Add(new Kayit
             {
                 ["id"] = r.Id.ToString(Inv), ["atik_kodu_id"] = r["atik_kodu_id"], ["urun_id"] = r["urun_id"],
