@@ -75,7 +75,7 @@ namespace AtikDenge
         /// This builds a closed crusher batch header under R12; each call returns a new record, so
         /// adding fark_aciklamasi to one does not leak into the next attempt.
         /// </summary>
-        private static Kayit ParaDenge()
+        private static Kayit KapaliParti()
         {
             return new Kayit { ["tarih"] = Tr.Bugun(), ["hat"] = "kirici", ["islem_kodu"] = "R12", ["durum"] = "kapandi" };
         }
@@ -179,7 +179,7 @@ namespace AtikDenge
                 app.Kaydet("stok_hareket", new Kayit { ["tarih"] = Tr.Simdi(), ["kaynak_tur"] = "acilis", ["atik_kodu_id"] = ahsap, ["depo_alani_id"] = a1, ["giris_kg"] = 2000 }, null, null, KaydetSecenek.SessizSecenek);
 
                 // A local function gives each save attempt fresh line records.
-                Kayit[] KalemMasasi() => new[]
+                Kayit[] PartiKalemleri() => new[]
                 {
                     new Kayit { ["tur"] = "girdi", ["atik_kodu_id"] = ahsap, ["depo_alani_id"] = a1, ["miktar_kg"] = 1000 },
                     new Kayit { ["tur"] = "kalinti_atik", ["atik_kodu_id"] = kal, ["depo_alani_id"] = d1, ["miktar_kg"] = 900 },
@@ -189,13 +189,13 @@ namespace AtikDenge
                 // The balance is 1000 in, minus 900 residue and 20 moisture loss, leaving 80 kg
                 // unaccounted. That is 8 % of the input, over the threshold, so closing without an
                 // explanation must fail.
-                HataBekle(app, () => app.Kaydet("isleme_parti", ParaDenge(), null, KalemMasasi(), KaydetSecenek.SessizSecenek),
+                HataBekle(app, () => app.Kaydet("isleme_parti", KapaliParti(), null, PartiKalemleri(), KaydetSecenek.SessizSecenek),
                     "fark açıklaması", "%8 denge farkında açıklamasız kapanış engellenmeli");
 
-                decimal donen = Atd.Stok(app, kal, null, d1);
-                var baslik = ParaDenge();
+                decimal onceki = Atd.Stok(app, kal, null, d1);
+                var baslik = KapaliParti();
                 baslik["fark_aciklamasi"] = "Test: kırıcıda toz kaybı tartılmadı";
-                long id = app.Kaydet("isleme_parti", baslik, null, KalemMasasi(), KaydetSecenek.SessizSecenek);
+                long id = app.Kaydet("isleme_parti", baslik, null, PartiKalemleri(), KaydetSecenek.SessizSecenek);
 
                 var parti = app.Bul("isleme_parti", id)!;
                 // No product line means yield is 0 %; the 900 kg residue does not count as yield.
@@ -205,7 +205,7 @@ namespace AtikDenge
                 // The opening 2000 kg minus the 1000 kg input leaves 1000 kg.
                 app.Dogrula(Math.Abs(Atd.Stok(app, ahsap, null, a1) - 1000m) < 0.01m,
                     "Girdi düşülünce A1'de 1.000 kg ahşap ambalaj kalmalı.");
-                app.Dogrula(Math.Abs(Atd.Stok(app, kal, null, d1) - donen - 900m) < 0.01m,
+                app.Dogrula(Math.Abs(Atd.Stok(app, kal, null, d1) - onceki - 900m) < 0.01m,
                     "Kalıntı (19 12 07) D1 alanına 900 kg girmeli.");
 
                 // An input of 5000 kg exceeds what is left in A1, so the stock check must refuse
@@ -221,19 +221,19 @@ namespace AtikDenge
             d.Test("MoTAT mutabakatı: tolerans dışı fark yakalanır, düzeltilen beyan eşleşir, litre kg'a çevrilir", app =>
             {
                 long boya = app.Db.DegerTam("SELECT `id` FROM `cari` WHERE `unvan` = 'Dilovası Boya ve Kimya San. A.Ş.'");
-                long inorganik = Kod(app, "15 01 10*");
+                long kirliAmbalaj = Kod(app, "15 01 10*");
                 const string no = "TEST-UATF-0001";
 
                 // A hazardous code carrying a manifest number is accepted into C1, but its line
                 // waits until the manifest record arrives.
-                long id = TartimGiris(app, boya, inorganik, AlanId(app, "C1"), 2000, null, new Kayit { ["uatf_no"] = no });
+                long id = TartimGiris(app, boya, kirliAmbalaj, AlanId(app, "C1"), 2000, null, new Kayit { ["uatf_no"] = no });
                 var kalem = app.Kalemler("tartim", id)[0];
                 app.Dogrula(kalem.Metin("mutabakat_durum") == "bekliyor", "UATF içe aktarılmadan kalem \"UATF bekleniyor\" olmalı, bulunan: " + kalem.Metin("mutabakat_durum"));
 
                 long u = app.Kaydet("uatf_kayit", new Kayit
                 {
                     ["uatf_no"] = no, ["duzenleme_zamani"] = Tr.Simdi(), ["uretici_cari_id"] = boya,
-                    ["plaka"] = "41 TST 01", ["atik_kodu_id"] = inorganik,
+                    ["plaka"] = "41 TST 01", ["atik_kodu_id"] = kirliAmbalaj,
                     ["beyan_miktar"] = 2100, ["birim"] = "kg", ["tesis_kabul_kg"] = 2000, ["motat_durum"] = "tesis_onayladi",
                 }, null, null, KaydetSecenek.SessizSecenek);
                 var kayit = app.Bul("uatf_kayit", u)!;
@@ -252,12 +252,12 @@ namespace AtikDenge
                     "Beyan 2.020 kg (%1) ve tesis kabulü kantarla aynıyken eşleşmeli; bulunan: " + kayit.Metin("mutabakat_durum"));
                 app.Dogrula(app.Kalemler("tartim", id)[0].Metin("mutabakat_durum") == "eslesti", "Kantar kalemi \"eşleşti\" olmalı.");
 
-                long l = app.Kaydet("uatf_kayit", new Kayit
+                long litreId = app.Kaydet("uatf_kayit", new Kayit
                 {
                     ["uatf_no"] = "TEST-UATF-0002", ["duzenleme_zamani"] = Tr.Simdi(),
                     ["atik_kodu_id"] = Kod(app, "13 02 05*"), ["beyan_miktar"] = 1000, ["birim"] = "litre",
                 }, null, null, KaydetSecenek.SessizSecenek);
-                var litre = app.Bul("uatf_kayit", l)!;
+                var litre = app.Bul("uatf_kayit", litreId)!;
                 // Litres are converted with density 0.88, so 1000 L becomes 880 kg. No weighing
                 // carries this number, so it shows as tartim_yok.
                 app.Dogrula(Math.Abs(litre.Ondalik("beyan_kg") - 880m) < 0.01m && litre.Metin("mutabakat_durum") == "tartim_yok",
