@@ -164,7 +164,7 @@ public static class AtdBelgeler
 
         // Acceptance time is the second weighing when one exists, otherwise the first, as stated
         // in the remarks.
-        var kabulZamani = t.Bos("ikinci_tartim_zamani") ? (object?)t["ilk_tartim_zamani"] : t["ikinci_tartim_zamani"];
+        var kabulZamani = t.Bos("ikinci_tartim_zamani") ? t["ilk_tartim_zamani"] : t["ikinci_tartim_zamani"];
         b.Kutu("Teslim", k => k.TanimTablosu(new (string, string)[] {
             ("Belge no", Kac(t.Metin("fis_no"))),
             ("Kabul tarihi", Tr.TarihSaatBicim(kabulZamani)),

@@ -34,7 +34,7 @@ public static class AtdRaporlar
         // The total adds negative balances as well, so a negative stock line lowers the footer
         // total.
         var toplam = 0m;
-        var satirDict = new List<object[]>();
+        var tabloSatirlari = new List<object[]>();
         var disa = new List<IReadOnlyList<object>>();
         foreach (var (r, kalem, depo) in satirlar)
         {
@@ -48,14 +48,14 @@ public static class AtdRaporlar
                 : Ui.Yatay(6, Ui.Yazi(kalem), Ui.Rozet("tehlikeli", "kirmizi"));
             // The screen gets formatted text and badges, while the export gets rounded numbers so
             // that Excel cells stay numeric.
-            satirDict.Add(new object[] { kalemUi, depo, Tr.SayiBicim(kg, 0), Tr.SayiKisa(kg / 1000m, 2), kg < 0 ? Ui.Rozet("eksi stok", "kirmizi") : string.Empty });
+            tabloSatirlari.Add(new object[] { kalemUi, depo, Tr.SayiBicim(kg, 0), Tr.SayiKisa(kg / 1000m, 2), kg < 0 ? Ui.Rozet("eksi stok", "kirmizi") : string.Empty });
             disa.Add(new object[] { kalem, depo, Atd.Yuvarla(kg, 0), Atd.Yuvarla(kg / 1000m, 2), kg < 0 ? "eksi stok" : null });
         }
         var tablo = Ui.Tablo(new[]
         {
             new TabloSutunu("Atık kodu / ürün", false, "3*"), new TabloSutunu("Depo alanı", false, "2*"), new TabloSutunu("Stok (kg)", true),
             new TabloSutunu("Ton", true), new TabloSutunu(""),
-        }, satirDict, new[] { (object?)Ui.Kalin("Toplam"), null, Ui.Kalin(Tr.SayiBicim(toplam, 0)), Ui.Kalin(Tr.SayiKisa(toplam / 1000m, 2)), null }, null, "Stokta kalem yok.", true, null, false);
+        }, tabloSatirlari, new[] { (object?)Ui.Kalin("Toplam"), null, Ui.Kalin(Tr.SayiBicim(toplam, 0)), Ui.Kalin(Tr.SayiKisa(toplam / 1000m, 2)), null }, null, "Stokta kalem yok.", true, null, false);
         var indir = Ui.Buton("Excel'e aktar", "hayalet", "excel", () => DisaAktar.Tablo(app, "atik-stok-" + Tr.Bugun(), "Stok", new[] { "Atık kodu / ürün", "Depo alanı", "Stok (kg)", "Ton", "Not" }, disa));
         return Ui.Dikey(16,
             Ui.Kart(tablo, "Atık kodu × depo alanı stok", indir),
@@ -84,7 +84,7 @@ public static class AtdRaporlar
             new TabloSutunu("Tehlikeli atık", false, "3*"), new TabloSutunu("Depo alanı", false, "2*"), new TabloSutunu("Giriş tarihi"), new TabloSutunu("Kalan kg", true), new TabloSutunu("Bekleme (gün)", true), new TabloSutunu("Azami", true), new TabloSutunu("Kalan gün", true), new TabloSutunu("Durum"),
         }, liste, null, null, "Tesiste tehlikeli atık stoğu yok.", true, null, true);
         var disa = Ui.Buton("Excel'e aktar", "hayalet", "excel", () => DisaAktar.Tablo(app, "yaslandirma-" + Tr.Bugun(), "Yaşlandırma", new[] { "Tehlikeli atık", "Depo alanı", "Giriş tarihi", "Kalan kg", "Bekleme (gün)", "Azami", "Kalan gün", "Durum" },
-            satirlar.Select(r => (IReadOnlyList<object>)new object[] { r.Atik.Metin("kod") + " " + r.Atik.Metin("ad"), app.GorunumAdi("depo_alani", r.DepoAlaniId), Tr.TarihBicim(r.Tarih), (object)Atd.Yuvarla(r.Kg, 0), (object)r.GunSayisi, (object)r.Azami, (object)r.Kalan, r.Kalan < 0 ? "Süre aşıldı" : r.Kalan <= uyari ? "Yaklaşıyor" : "Uygun" }).ToList()));
+            satirlar.Select(r => (IReadOnlyList<object>)new object[] { r.Atik.Metin("kod") + " " + r.Atik.Metin("ad"), app.GorunumAdi("depo_alani", r.DepoAlaniId), Tr.TarihBicim(r.Tarih), Atd.Yuvarla(r.Kg, 0), r.GunSayisi, r.Azami, r.Kalan, r.Kalan < 0 ? "Süre aşıldı" : r.Kalan <= uyari ? "Yaklaşıyor" : "Uygun" }).ToList()));
         return Ui.Dikey(12,
             Ui.Kart(tablo, "FIFO yaşlandırma", disa),
             Ui.Ipucu("Her tehlikeli atık kodu ve depo alanı için çıkışlar ve işleme girdileri en eski girişten düşülür (FIFO); kalan parçaların bekleme süresi giriş tarihinden hesaplanır. Azami süre atık kodu kartından, boşsa Ayarlar › Program ayarlarındaki tesis varsayılanından alınır. Alan transferinde bekleme süresi sıfırlanmaz."));
@@ -105,13 +105,12 @@ public static class AtdRaporlar
         var satirlar = liste.Select(k =>
         {
             var kap = k.YillikKapasiteTon;
-            var satir = new object[]
+            return new object[]
             {
                 k.Kalem.MetinVeyaNull("belge_no") ?? "—", app.GorunumAdi("atik_kodu", k.AtikKoduId), k.IslemKodu, Tr.SayiKisa(kap, 1),
                 Tr.SayiKisa(k.KullanilanTon, 2), kap > 0 ? AtdArayuz.Cubuk(k.Oran) : "—", Tr.SayiKisa(k.TahminTon, 1),
                 kap > 0 && k.TahminTon > kap ? Ui.Rozet("Yıl sonunda aşılabilir", "turuncu") : string.Empty,
             };
-            return satir;
         }).ToList();
         var tablo = Ui.Tablo(new[]
         {
@@ -120,7 +119,7 @@ public static class AtdRaporlar
         }, satirlar, null, null, "Geçerli lisansta kapsam kalemi yok.", true, null, true);
         var indir = Ui.Buton("Excel'e aktar", "hayalet", "excel", () => DisaAktar.Tablo(app, "lisans-kapasite-" + Tr.Bugun(), "Kapasite",
             new[] { "Lisans", "Atık kodu", "İşlem", "Yıllık kapasite (t)", yil + " kabul (t)", "Kullanım %", "Yıl sonu tahmini (t)" },
-            liste.Select(k => (IReadOnlyList<object>)new object[] { k.Kalem.Metin("belge_no"), app.GorunumAdi("atik_kodu", k.AtikKoduId), k.IslemKodu, (object)k.YillikKapasiteTon, (object)k.KullanilanTon, (object)k.Oran, (object)k.TahminTon }).ToList()));
+            liste.Select(k => (IReadOnlyList<object>)new object[] { k.Kalem.Metin("belge_no"), app.GorunumAdi("atik_kodu", k.AtikKoduId), k.IslemKodu, k.YillikKapasiteTon, k.KullanilanTon, k.Oran, k.TahminTon }).ToList()));
         return Ui.Dikey(12,
             Ui.Kart(tablo, "Lisans kapasite kullanımı", indir),
             Ui.Ipucu("Kullanım, takvim yılında tamamlanmış giriş tartımlarının kabul ağırlığıdır. %" + Tr.SayiKisa(app.SektorAyarOndalik("kapasite_uyari", 80), 0) + " üzerinde kantar uyarır, %100'de kabul durur (yönetici onayıyla aşılabilir). Tahmin, bugüne kadarki günlük ortalamayla yıl sonuna doğrusal uzatmadır."));
