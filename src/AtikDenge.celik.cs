@@ -83,7 +83,7 @@ namespace AtikDenge
         }
 
         /// <summary>Kaydın görünüm adını döndürür; id boşsa tire.</summary>
-        public static string Ad(Uygulama app, string v, object id) { return Cevir.Bos(id) ? "—" : app.GorunumAdi(v, Cevir.Tam(id)); }
+        public static string Ad(Uygulama app, string tablo, object id) { return Cevir.Bos(id) ? "—" : app.GorunumAdi(tablo, Cevir.Tam(id)); }
 
         /// <summary>Cari ekranı üstü: teslim/sevk toplamları + açık UATF mutabakatı + bakiye.</summary>
         public static object CariOzeti(Kayit k, Uygulama app)

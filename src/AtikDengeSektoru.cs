@@ -78,8 +78,8 @@ public sealed class AtikDengeSektoru : ArayuzSektoru
         d.KaydetOnce("urun", (u, eski, app, kalemler) => Atd.UrunOnce(u));
 
         // ---- Tartım: kalem paylaştırma + denge + net stok + mutabakat ----
-        d.KaydetOnce("tartim", (t, eski, app, kalemller) => Atd.TartimOnce(t, eski, app, kalemller));
-        d.KaydetSonra("tartim", (t, eski, app, kalemller) => Atd.TartimSonra(t, eski, app));
+        d.KaydetOnce("tartim", (t, eski, app, kalemler) => Atd.TartimOnce(t, eski, app, kalemler));
+        d.KaydetSonra("tartim", (t, eski, app, kalemler) => Atd.TartimSonra(t, eski, app));
         d.ListeKosul("tartim", app => Atd.PortalKosul(app, "cari_id"));
         d.DetayEk("tartim", AtdArayuz.TartimOzeti);
         // Action 0 is offered only while the weighing is waiting for its second weighing.
@@ -101,16 +101,16 @@ public sealed class AtikDengeSektoru : ArayuzSektoru
 
         // ---- Stok hareketi: kilitli muhasebesiz fiş ----
         d.KaydetOnce("stok_hareket", (h, eski, app, kalemler) => Atd.HareketOnce(h, eski, app));
-        d.KaydetSonra("stok_hareket", (h, eski, app, kalemller) => Atd.HareketSonra(h, app));
+        d.KaydetSonra("stok_hareket", (h, eski, app, kalemler) => Atd.HareketSonra(h, app));
         d.SilOnce("stok_hareket", Atd.HareketSilOnce);
         d.SatirRengi("stok_hareket", (k, app) => !k.Bos("kilitli") ? "gri" : (k.Metin("kaynak_tur") is "sayim_duzeltme" or "acilis" ? "mavi" : null));
 
         // ---- Alım kaydı (UATF): sözleşmeden hesap ve kesinti ----
-        d.KaydetOnce("uatf_kayit", (u, eski, app, kalemller) => Atd.UatfHesapla(app, u));
+        d.KaydetOnce("uatf_kayit", (u, eski, app, kalemler) => Atd.UatfHesapla(app, u));
         // When the matched weighing line changes, both the old and the new line must be reconciled
         // again, otherwise the old one keeps a stale status. Zero means no match and is skipped,
         // and Distinct avoids reconciling the same line twice when it did not change.
-        d.KaydetSonra("uatf_kayit", (u, eski, app, kalemller) =>
+        d.KaydetSonra("uatf_kayit", (u, eski, app, kalemler) =>
         {
             foreach (var kalemId in new[] { eski?.Tam("eslesen_tartim_kalem_id") ?? 0, u.Tam("eslesen_tartim_kalem_id") }.Where(x => x != 0).Distinct())
                 Atd.KalemMutabakat(app, kalemId);
@@ -134,7 +134,7 @@ public sealed class AtikDengeSektoru : ArayuzSektoru
         d.Varsayilan("beyan_donem", "yil", app => Atd.GecenAyBasi().Year.ToString(Atd.Inv));
         d.Varsayilan("beyan_donem", "ay", app => (long)Atd.GecenAyBasi().Month);
         d.KaydetOnce("beyan_donem", (b, eski, app, kalemler) => Atd.BeyanOnce(b, eski, app, kalemler));
-        d.KaydetSonra("beyan_donem", (b, eski, app, kalemller) => Atd.BeyanSonra(b, eski, app));
+        d.KaydetSonra("beyan_donem", (b, eski, app, kalemler) => Atd.BeyanSonra(b, eski, app));
         // A locked period must stay intact for the mass balance it closes, so deletion is refused
         // outright.
         d.SilOnce("beyan_donem", (b, app) => { if (b.Metin("durum") == "kilitlendi") throw new Hata("Kilitli dönem silinemez."); });
@@ -152,8 +152,8 @@ public sealed class AtikDengeSektoru : ArayuzSektoru
         d.SatirRengi("arac", (k, app) => k.Bos("aktif") ? "gri" : null);
 
         // ---- Sefer: portal talebi, ulaşan sefer iş emri ----
-        d.KaydetOnce("sefer", (s, eski, app, kalemller) => Atd.SeferOnce(s, eski, app));
-        d.KaydetSonra("sefer", (s, eski, app, kalemller) => Atd.SeferSonra(s, app));
+        d.KaydetOnce("sefer", (s, eski, app, kalemler) => Atd.SeferOnce(s, eski, app));
+        d.KaydetSonra("sefer", (s, eski, app, kalemler) => Atd.SeferSonra(s, app));
         // Drivers see only trips assigned to themselves, through the ":kullanici" placeholder.
         // Other users fall through to the portal account filter.
         d.ListeKosul("sefer", app => app.Kimlik.Rol == "sofor" ? new Kosul { ["sofor_id"] = ":kullanici" } : Atd.PortalKosul(app, "cari_id"));
