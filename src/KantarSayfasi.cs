@@ -62,21 +62,21 @@ public static class KantarSayfasi
 
         // İkinci tartım bekleyen araçlar
         var bekleyen = app.Listele("tartim", new Kosul { ["durum"] = "ilk_tartim_alindi" }, "ilk_tartim_zamani ASC", 30);
-        var tartCol = new[]
+        var bekleyenSutunlar = new[]
         {
             new TabloSutunu("Araç", false, "Auto", 0, false),
             new TabloSutunu("Cari / yön", false, "*", 0, false),
             new TabloSutunu("1. tartım", true, "Auto", 0, false)
         };
-        // Each row is an object[] of cells in the same order as tartCol: vehicle, party/direction,
-        // first weight.
-        var tartSat = bekleyen.Select(t => (object[])
+        // Each row is an object[] of cells in the same order as bekleyenSutunlar: vehicle,
+        // party/direction, first weight.
+        var bekleyenSatirlar = bekleyen.Select(t => (object[])
         [
             Ui.IkiSatir(t.Metin("plaka"), t.Metin("fis_no"), true),
             Ui.IkiSatir(AtdArayuz.Ad(app, "cari", t["cari_id"]), app.Goster("tartim", "yon", t["yon"])),
             Ui.IkiSatir(Atd.Kg(t.Ondalik("ilk_tartim_kg")), t.Metin("ilk_tartim_zamani").Length >= 16 ? t.Metin("ilk_tartim_zamani").Substring(11, 5) : null)
         ]).ToList();
-        var tablo = Ui.Tablo(tartCol, tartSat, null, i =>
+        var tablo = Ui.Tablo(bekleyenSutunlar, bekleyenSatirlar, null, i =>
         {
             b.Parametreler.Clear();
             // Clearing first drops any "sefer" parameter, so the redraw opens this ticket's second
@@ -211,13 +211,13 @@ public static class KantarSayfasi
                 }
             }
 
-            var kg = Ui.Buton("Tartımı tamamla", "ana", "onay", Tamamla);
+            var tamamlaButonu = Ui.Buton("Tartımı tamamla", "ana", "onay", Tamamla);
             var izgara = KalemIzgarasi(satirlar);
             var ikinci = Ui.Dikey(14, ozet, form, Ui.UstBaslik("Yük kalemleri"), Ui.YatayKaydirici(izgara),
                 Ui.Ipucu("Tek kalemde pay boş bırakılır, net ağırlığın tamamı yazılır. Çok kalemde kg ya da % girin; bir kalem boş kalırsa kalan ağırlık ona yazılır (fark 0,5 kg'yi aşamaz). Kesinti boşsa carinin sözleşmesinden gelir; üst sınırı aşan kesinti yönetici onayı ister. Tehlikeli atıkta UATF no ve tehlikeli atık deposu zorunludur."));
             if (Atd.Yetkili(app))
                 ikinci.Children.Add(Ui.Form((onayKutu, AlanGenisligi.Yarim), (onayAciklama, AlanGenisligi.Tam)));
-            ikinci.Children.Add(Ui.Yatay(8, yazabilir ? kg : null, Ui.Buton("Vazgeç", "hayalet", null, Sifirla)));
+            ikinci.Children.Add(Ui.Yatay(8, yazabilir ? tamamlaButonu : null, Ui.Buton("Vazgeç", "hayalet", null, Sifirla)));
 
             var redNeden = Ui.Metin("Ret nedeni", null, "ör. Lisans kapsamı dışı atık, yoğun yabancı madde, UATF yok", true);
             redNeden.MinWidth = 380;
@@ -241,11 +241,11 @@ public static class KantarSayfasi
                 }
             }
 
-            var no = Ui.Buton("Yükü reddet", "tehlike", "kapat", RedEt);
-            no.VerticalAlignment = VerticalAlignment.Bottom;
+            var reddetButonu = Ui.Buton("Yükü reddet", "tehlike", "kapat", RedEt);
+            reddetButonu.VerticalAlignment = VerticalAlignment.Bottom;
             sag = Ui.Dikey(16,
                 Ui.Kart(ikinci, "İkinci tartım — " + tartim.Metin("plaka")),
-                yazabilir ? Ui.Kart(AtdArayuz.SatirFormu(redNeden, no), "Ret kaydı") : null);
+                yazabilir ? Ui.Kart(AtdArayuz.SatirFormu(redNeden, reddetButonu), "Ret kaydı") : null);
         }
         else
         {
