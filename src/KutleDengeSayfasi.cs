@@ -173,7 +173,7 @@ public static class KutleDengeSayfasi
             }
         }
 
-        var dSatir = Dikey(16, Kart(SatirFormu(yilSecim, aySecim,
+        var govde = Dikey(16, Kart(SatirFormu(yilSecim, aySecim,
             Buton("Hesapla", "ikincil", "hesap", Hesapla)), null));
 
         // --- Ön kontroller ---
@@ -181,7 +181,7 @@ public static class KutleDengeSayfasi
         // The bounds are inclusive on both ends of the period range.
         int acikPart = app.Say("isleme_parti", new Kosul { ["durum"] = "acik", ["tarih >="] = bas, ["tarih <="] = bit });
         var eksi = Atd.NegatifStoklar(app, bit);
-        var kGrup = Dikey(8,
+        var kontroller = Dikey(8,
             acikMut != 0 ? Uyari($"{acikMut.ToString(Atd.Inv)} açık MoTAT mutabakatı kalemi var (tolerans dışı fark, tartımsız UATF, UATF'siz kabul ya da tesis onayı bekleyen). Kilitlemeden önce kapatın.", "uyari")
                          : Uyari("Açık MoTAT mutabakatı yok.", "basari"),
             acikPart != 0 ? Uyari($"{acikPart.ToString(Atd.Inv)} işleme partisi açık; kapanmamış partilerin stok hareketi oluşmaz.", "uyari")
@@ -195,14 +195,14 @@ public static class KutleDengeSayfasi
         {
             // The id is copied into a local so the button handlers do not need to reach back into
             // the record.
-            long did2 = donem.Id;
+            long donemId = donem.Id;
             var bilgi = TanimListesi(
                 ("Dönem", Yatay(8, Yazi(donem.Metin("donem_no"), kalin: true), SecimRozeti(app, "beyan_donem", "durum", donem["durum"]))),
                 ("Aralık", Tr.TarihBicim(donem["baslangic"]) + " – " + Tr.TarihBicim(donem["bitis"])),
                 ("Bakanlık sistemine giriş son günü", Tr.TarihBicim(donem["son_giris_tarihi"])),
                 ("Hazırlayan", donem.Bos("hazirlayan_id") ? "—" : app.KullaniciAdi(donem.Tam("hazirlayan_id"))),
                 ("Sisteme giriş", donem.Bos("sisteme_giris_tarihi") ? "—" : Tr.TarihBicim(donem["sisteme_giris_tarihi"])));
-            var kg = Dikey(12, bilgi);
+            var durumYigin = Dikey(12, bilgi);
             if (yazabilir)
             {
                 var islem = SatirFormu();
@@ -210,7 +210,7 @@ public static class KutleDengeSayfasi
                 {
                     islem.Children.Add(Buton("Taslağı yeniden hesapla", "hayalet", "yenile", () => Yaz(TaslakHesapla)));
                     islem.Children.Add(Buton("Sayım değerlerini gir", "ikincil", "duzenle",
-                        () => { if (Gezgin.Duzenle("beyan_donem", did2)) { Git(yil, ay); } }));
+                        () => { if (Gezgin.Duzenle("beyan_donem", donemId)) { Git(yil, ay); } }));
                 }
                 string durum = donem.Metin("durum");
                 if (durum == "taslak") { islem.Children.Add(Buton("Kontrol edildi", "ana", "onay", () => Durumla("kontrol_edildi"))); }
@@ -218,7 +218,7 @@ public static class KutleDengeSayfasi
                 // Locking is offered only for monthly periods (ay > 0). A yearly draft can pass
                 // through the checked and entered states but is never locked from here.
                 if (ay > 0 && (durum == "kontrol_edildi" || durum == "sisteme_girildi")) { islem.Children.Add(Buton("Dönemi kilitle", "tehlike", "kilit", Kilitle)); }
-                if (islem.Children.Count > 0) { kg.Children.Add(islem); }
+                if (islem.Children.Count > 0) { durumYigin.Children.Add(islem); }
                 if (kilitli && Atd.Yetkili(app))
                 {
                     var gerekce = Metin("Kilit açma gerekçesi (işlem kaydına yazılır)", null, "ör. KDS'de düzeltme talebi onaylandı", true, null);
@@ -232,25 +232,25 @@ public static class KutleDengeSayfasi
                         Durumla("sisteme_girildi", gerekce.Deger);
                     });
                     ac.VerticalAlignment = VerticalAlignment.Bottom;
-                    kg.Children.Add(SatirFormu(gerekce, ac));
+                    durumYigin.Children.Add(SatirFormu(gerekce, ac));
                 }
                 else if (kilitli)
                 {
-                    kg.Children.Add(Ipucu("Dönem kilitli; hareketler değiştirilemez. Kilidi yalnızca yönetici gerekçe yazarak açabilir."));
+                    durumYigin.Children.Add(Ipucu("Dönem kilitli; hareketler değiştirilemez. Kilidi yalnızca yönetici gerekçe yazarak açabilir."));
                 }
             }
-            var ac2 = Buton("Dönem kaydı", "hayalet", "belge", () => Gezgin.Ac("beyan_donem", did2)); ac2.HorizontalAlignment = HorizontalAlignment.Left;
-            kg.Children.Add(ac2);
-            durumPan = kg;
+            var donemKaydi = Buton("Dönem kaydı", "hayalet", "belge", () => Gezgin.Ac("beyan_donem", donemId)); donemKaydi.HorizontalAlignment = HorizontalAlignment.Left;
+            durumYigin.Children.Add(donemKaydi);
+            durumPan = durumYigin;
         }
         else
         {
             durumPan = Bos(donemAdi + " için kayıtlı dönem yok. Aşağıdaki tablo canlı hesaptır.", "terazi",
                 yazabilir ? Buton("Dönem taslağı oluştur", "ana", "ekle", () => Yaz(TaslakHesapla)) : null);
         }
-        dSatir.Children.Add(Kolonlar(16,
+        govde.Children.Add(Kolonlar(16,
             (Kart(durumPan, "Dönem durumu — " + donemAdi), 1.0),
-            (Kart(kGrup, "Ön kontroller"), 1.0)));
+            (Kart(kontroller, "Ön kontroller"), 1.0)));
 
         // --- Denge tablosu ---
         decimal tBas = 0, tGir = 0, tUre = 0, tIsl = 0, tCik = 0, tDuz = 0, tSon = 0;
@@ -261,14 +261,14 @@ public static class KutleDengeSayfasi
             // zero.
             tBas += s.DonemBasiKg; tGir += s.GirisKg; tUre += s.UretilenKg; tIsl += s.IslenenKg; tCik += s.CikisKg; tDuz += s.DuzeltmeKg; tSon += s.DonemSonuKg;
             // Differences under 0.5 kg in size show as "0", matching the whole-kilo display from
-            // ds.
+            // EkranKg.
             bool farkli = Math.Abs(s.FarkKg) >= 0.5m;
             return new object[] {
-                (object)(s.UrunId != null ? (object)Yatay(6, Yazi(s.Ad), Rozet("ürün", "mavi", true)) : Yazi(s.Ad)),
-                ds(s.DonemBasiKg), ds(s.GirisKg), ds(s.UretilenKg), ds(s.IslenenKg), ds(s.CikisKg), ds(s.DuzeltmeKg),
-                (object)(s.DonemSonuKg < -0.5m ? (object)Yatay(6, Kalin(ds(s.DonemSonuKg)), Rozet("eksi", "kirmizi", true)) : Kalin(ds(s.DonemSonuKg))),
-                (object)(s.SayimKg is { } sy && sy > 0 ? ds(sy) : (object)Yazi("—", soluk: true)),
-                (object)(farkli ? (object)Renkli(ds(s.FarkKg)) : "0"),
+                s.UrunId != null ? (object)Yatay(6, Yazi(s.Ad), Rozet("ürün", "mavi", true)) : Yazi(s.Ad),
+                EkranKg(s.DonemBasiKg), EkranKg(s.GirisKg), EkranKg(s.UretilenKg), EkranKg(s.IslenenKg), EkranKg(s.CikisKg), EkranKg(s.DuzeltmeKg),
+                s.DonemSonuKg < -0.5m ? (object)Yatay(6, Kalin(EkranKg(s.DonemSonuKg)), Rozet("eksi", "kirmizi", true)) : Kalin(EkranKg(s.DonemSonuKg)),
+                s.SayimKg is { } sy && sy > 0 ? EkranKg(sy) : (object)Yazi("—", soluk: true),
+                farkli ? (object)Renkli(EkranKg(s.FarkKg)) : "0",
             };
         }).ToList();
         var tablo = Ui.Tablo(new[]
@@ -279,29 +279,29 @@ public static class KutleDengeSayfasi
             new TabloSutunu("Fark", true, "Auto")
         },
         listeSatirlari,
-        new object?[] { Kalin("Toplam"), Kalin(ds(tBas)), Kalin(ds(tGir)), Kalin(ds(tUre)), Kalin(ds(tIsl)), Kalin(ds(tCik)), Kalin(ds(tDuz)), Kalin(ds(tSon)), null, null },
+        new object?[] { Kalin("Toplam"), Kalin(EkranKg(tBas)), Kalin(EkranKg(tGir)), Kalin(EkranKg(tUre)), Kalin(EkranKg(tIsl)), Kalin(EkranKg(tCik)), Kalin(EkranKg(tDuz)), Kalin(EkranKg(tSon)), null, null },
         i => { var s = satirlar[i]; if (s.UrunId != null) { Gezgin.Liste("stok_hareket", new { urun_id = s.UrunId }); } else { Gezgin.Liste("stok_hareket", new { atik_kodu_id = s.AtikKoduId }); } },
         "Bu dönemde stok hareketi yok.", true, null, true);
-        dSatir.Children.Add(Kart(tablo, "Kütle denge tablosu (kg)" + (kilitli ? " — kilitlenen tablo" : "")));
-        dSatir.Children.Add(Ipucu("Giriş: tamamlanmış kantar kabulleri (kesinti sonrası kabul kg). Üretilen: kapanmış işleme partilerinden çıkan ürün ve kalıntılar. İşlenen: parti girdileri. Çıkış: sevk tartımları. Düzeltme: açılış ve sayım düzeltmeleri (alan transferleri toplamda sıfırdır). Satıra tıklayınca ilgili stok hareketleri açılır. Kilitleme sırasında sayım farkları dönem sonuna düzeltme hareketi olarak yazılır ve dönemin tüm hareketleri kilitlenir. Bu tablo KDS / EÇBS'ye girilecek verinin hazırlığıdır; bakanlık sistemine veri gönderilmez."));
+        govde.Children.Add(Kart(tablo, "Kütle denge tablosu (kg)" + (kilitli ? " — kilitlenen tablo" : "")));
+        govde.Children.Add(Ipucu("Giriş: tamamlanmış kantar kabulleri (kesinti sonrası kabul kg). Üretilen: kapanmış işleme partilerinden çıkan ürün ve kalıntılar. İşlenen: parti girdileri. Çıkış: sevk tartımları. Düzeltme: açılış ve sayım düzeltmeleri (alan transferleri toplamda sıfırdır). Satıra tıklayınca ilgili stok hareketleri açılır. Kilitleme sırasında sayım farkları dönem sonuna düzeltme hareketi olarak yazılır ve dönemin tüm hareketleri kilitlenir. Bu tablo KDS / EÇBS'ye girilecek verinin hazırlığıdır; bakanlık sistemine veri gönderilmez."));
 
         // --- Dışa aktarım ---
-        var dBtn = Buton("KDS veri listesi (Excel / CSV)", "hayalet", "indir", () => DisaAktar.Tablo(app,
+        var indir = Buton("KDS veri listesi (Excel / CSV)", "hayalet", "indir", () => DisaAktar.Tablo(app,
             "kutle-denge-" + Atd.Duz(yil) + (ay != 0 ? "-" + ay.ToString("00", Atd.Inv) : ""),
             "Kütle denge",
             new[] { "Atık kodu / ürün", "Dönem başı (kg)", "Giriş (kg)", "İşlemden üretilen (kg)", "İşlenen (kg)", "Çıkış (kg)",
                 "Düzeltme (kg)", "Dönem sonu (kg)", "Sayım (kg)", "Fark (kg)", "Dönem sonu (ton)" },
             satirlar.Select(s => (System.Collections.Generic.IReadOnlyList<object?>)new object?[]
             {
-                s.Ad, dt(s.DonemBasiKg), dt(s.GirisKg), dt(s.UretilenKg), dt(s.IslenenKg), dt(s.CikisKg),
-                dt(s.DuzeltmeKg), dt(s.DonemSonuKg), s.SayimKg == null ? "" : dt(s.SayimKg.Value), dt(s.FarkKg),
+                s.Ad, AktarimKg(s.DonemBasiKg), AktarimKg(s.GirisKg), AktarimKg(s.UretilenKg), AktarimKg(s.IslenenKg), AktarimKg(s.CikisKg),
+                AktarimKg(s.DuzeltmeKg), AktarimKg(s.DonemSonuKg), s.SayimKg == null ? "" : AktarimKg(s.SayimKg.Value), AktarimKg(s.FarkKg),
                 (Atd.Yuvarla(s.DonemSonuKg / 1000m, 3)).ToString("0.000", Tr.Kultur),
             })));
 
-        return new SayfaIcerigi(dSatir, null)
+        return new SayfaIcerigi(govde, null)
         {
             AltBaslik = donemAdi + " · " + Tr.TarihBicim(bas) + " – " + Tr.TarihBicim(bit),
-            Aksiyonlar = { dBtn, Buton("Dönemler", "hayalet", "liste", () => Gezgin.Liste("beyan_donem")) }
+            Aksiyonlar = { indir, Buton("Dönemler", "hayalet", "liste", () => Gezgin.Liste("beyan_donem")) }
         };
     }
 
@@ -315,10 +315,10 @@ public static class KutleDengeSayfasi
     /// <summary>
     /// Used for on-screen display: whole kilos in the Turkish number format.
     /// </summary>
-    internal static string ds(decimal x) => Tr.SayiBicim(x, 0);
+    internal static string EkranKg(decimal x) => Tr.SayiBicim(x, 0);
     /// <summary>
     /// Used for export: one decimal and always a "0.0" pattern, so the columns line up in the
     /// exported file.
     /// </summary>
-    internal static string dt(decimal x) => Atd.Yuvarla(x, 1).ToString("0.0", Tr.Kultur);
+    internal static string AktarimKg(decimal x) => Atd.Yuvarla(x, 1).ToString("0.0", Tr.Kultur);
 }
