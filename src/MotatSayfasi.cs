@@ -59,7 +59,7 @@ public static class MotatSayfasi
         basGirdi.Width = 150;
         var bitGirdi = Ui.Tarih(null, DateTime.ParseExact(bit, "yyyy-MM-dd", CultureInfo.InvariantCulture));
         bitGirdi.Width = 150;
-        var cubukGirdi = Ui.Buton("Göster", "ikincil", "filtre", () =>
+        var goster = Ui.Buton("Göster", "ikincil", "filtre", () =>
         {
             // An input left empty keeps the period bound already shown instead of clearing it.
             string yb = basGirdi.Deger?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? bas;
@@ -89,11 +89,11 @@ public static class MotatSayfasi
         }));
         yenileButonu.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
         var donemKart = Ui.Kart(Ui.Dikey(10,
-            AtdArayuz.SatirFormu(basGirdi, bitGirdi, cubukGirdi),
+            AtdArayuz.SatirFormu(basGirdi, bitGirdi, goster),
             cevreYetkili ? yenileButonu : null!), "Dönem");
 
-        var istatistikler = Ui.Dikey(16, Ui.Kolonlar(16, (icAktar, 1), (donemKart, 1)));
-        istatistikler.Children.Add(Ui.DengeliIzgara(new[]
+        var govde = Ui.Dikey(16, Ui.Kolonlar(16, (icAktar, 1), (donemKart, 1)));
+        govde.Children.Add(Ui.DengeliIzgara(new[]
         {
             Ui.Istatistik("Eşleşti", sayim["eslesti"].ToString(CultureInfo.InvariantCulture), "onay", "yesil", null, () => Yenile(bas, bit, "eslesti")),
             Ui.Istatistik("Tolerans dışı fark", sayim["fark"].ToString(CultureInfo.InvariantCulture), "uyari", "sari", "±%" + Tr.SayiKisa(app.SektorAyarOndalik("uatf_tolerans", 2m), 1) + " toleransı aşan", () => Yenile(bas, bit, "fark")),
@@ -109,13 +109,13 @@ public static class MotatSayfasi
             ("Tesis onayı bekliyor (" + sayim["onay"].ToString(CultureInfo.InvariantCulture) + ")", sekme == "onay", () => Yenile(bas, bit, "onay")),
             ("Eşleşti (" + sayim["eslesti"].ToString(CultureInfo.InvariantCulture) + ")", sekme == "eslesti", () => Yenile(bas, bit, "eslesti")),
         });
-        istatistikler.Children.Add(segment);
+        govde.Children.Add(segment);
 
         switch (sekme)
         {
             case "fark":
-                var farkRaw = app.Listele("uatf_kayit", donem + new Kosul { ["mutabakat_durum"] = "tolerans_disi_fark" }, "duzenleme_zamani DESC", limit: 200);
-                istatistikler.Children.Add(Ui.Kart(Ui.Tablo(new[]
+                var farklar = app.Listele("uatf_kayit", donem + new Kosul { ["mutabakat_durum"] = "tolerans_disi_fark" }, "duzenleme_zamani DESC", limit: 200);
+                govde.Children.Add(Ui.Kart(Ui.Tablo(new[]
                 {
                     new TabloSutunu("UATF", false, "Auto"),
                     new TabloSutunu("Üretici / atık", false, "2*", 160),
@@ -125,7 +125,7 @@ public static class MotatSayfasi
                     new TabloSutunu("Tesis kabul", true, "Auto"),
                     new TabloSutunu("Fark", true, "Auto"),
                     new TabloSutunu("Açıklamayla kapat", false, "Auto"),
-                }, farkRaw.Select(u =>
+                }, farklar.Select(u =>
                 {
                     var aciklama = Ui.Metin(null, null, "Fark açıklaması");
                     aciklama.Width = 190;
@@ -147,8 +147,8 @@ public static class MotatSayfasi
                 break;
 
             case "eksik":
-                var eksikRaw = app.Listele("uatf_kayit", donem + new Kosul { ["mutabakat_durum"] = new[] { "tartim_yok", "cevrilemedi" } }, "duzenleme_zamani DESC", limit: 200);
-                istatistikler.Children.Add(Ui.Kart(Ui.Tablo(new[]
+                var eksikler = app.Listele("uatf_kayit", donem + new Kosul { ["mutabakat_durum"] = new[] { "tartim_yok", "cevrilemedi" } }, "duzenleme_zamani DESC", limit: 200);
+                govde.Children.Add(Ui.Kart(Ui.Tablo(new[]
                 {
                     new TabloSutunu("UATF", false, "Auto"),
                     new TabloSutunu("Üretici / atık", false, "2*", 160),
@@ -156,7 +156,7 @@ public static class MotatSayfasi
                     new TabloSutunu("Beyan kg", true, "Auto"),
                     new TabloSutunu("Durum", false, "Auto"),
                     new TabloSutunu("Öneri", false, "2*", 220),
-                }, eksikRaw.Select(u =>
+                }, eksikler.Select(u =>
                 {
                     // A candidate weighing is only looked up for "tartim_yok". A "cevrilemedi"
                     // form needs a density or unit weight on its waste code first, so it gets
@@ -178,8 +178,8 @@ public static class MotatSayfasi
 
                 // Rows keep the order of uatfsiz, because the row click uses the index i to find
                 // the weighing.
-                var satilmamisRaw = uatfsiz.Select(k => new object[] { k.Metin("fis_no"), Tr.TarihBicim(k["tarih"]), k.Metin("plaka"), AtdArayuz.Ad(app, "cari", k["t_cari"]), AtdArayuz.Ad(app, "atik_kodu", k["atik_kodu_id"]), KgYazi(k["kabul_kg"]) }).ToList();
-                istatistikler.Children.Add(Ui.Kart(Ui.Tablo(new[]
+                var uatfsizSatirlar = uatfsiz.Select(k => new object[] { k.Metin("fis_no"), Tr.TarihBicim(k["tarih"]), k.Metin("plaka"), AtdArayuz.Ad(app, "cari", k["t_cari"]), AtdArayuz.Ad(app, "atik_kodu", k["atik_kodu_id"]), KgYazi(k["kabul_kg"]) }).ToList();
+                govde.Children.Add(Ui.Kart(Ui.Tablo(new[]
                 {
                     new TabloSutunu("Kantar fişi", false, "Auto"),
                     new TabloSutunu("Tarih", false, "Auto"),
@@ -187,17 +187,17 @@ public static class MotatSayfasi
                     new TabloSutunu("Cari", false, "2*"),
                     new TabloSutunu("Atık kodu", false, "2*"),
                     new TabloSutunu("Kabul kg", true, "Auto"),
-                }, satilmamisRaw, satir: i => CY.Arayuz.Gezgin.Ac("tartim", uatfsiz[i].Tam("tartim_id")),
+                }, uatfsizSatirlar, satir: i => CY.Arayuz.Gezgin.Ac("tartim", uatfsiz[i].Tam("tartim_id")),
                    emptyText: "UATF'siz tehlikeli atık kabulü yok."), "UATF'siz kabul edilen tehlikeli / UATF zorunlu atıklar"));
                 break;
 
             case "onay":
-                var onayRaw = app.Listele("uatf_kayit", donem + new Kosul { ["mutabakat_durum"] = "tesis_onayi_bekliyor" }, "duzenleme_zamani ASC", limit: 200).Select(u =>
+                var onaySatirlari = app.Listele("uatf_kayit", donem + new Kosul { ["mutabakat_durum"] = "tesis_onayi_bekliyor" }, "duzenleme_zamani ASC", limit: 200).Select(u =>
                 {
-                    DateTime? goturuldu = CY.Veri.Cevir.Tarih(u["duzenleme_zamani"]);
+                    DateTime? duzenleme = CY.Veri.Cevir.Tarih(u["duzenleme_zamani"]);
                     // Hours waited, rounded down since the form's issue time. A missing or
                     // unreadable time counts as 0. More than 48 hours turns the badge red.
-                    int saat = goturuldu == null ? 0 : (int)Math.Floor((Saat.Simdi - goturuldu.Value).TotalHours);
+                    int saat = duzenleme == null ? 0 : (int)Math.Floor((Saat.Simdi - duzenleme.Value).TotalHours);
                     // The value is rounded to whole kg, so the copied text can be pasted straight
                     // into MoTAT. For example, 1249.6 becomes "1250".
                     string kg = Atd.Yuvarla(u.Ondalik("kantar_kg"), 0).ToString("0", CultureInfo.InvariantCulture);
@@ -205,7 +205,7 @@ public static class MotatSayfasi
                         Ui.Buton("Kopyala", "hayalet", "kopyala", () => Ileti.Kopyala(kg, kg + " kg panoya kopyalandı")),
                         saat > 48 ? Ui.Rozet(saat.ToString(CultureInfo.InvariantCulture) + " saattir bekliyor", "kirmizi", true) : Ui.Rozet(saat.ToString(CultureInfo.InvariantCulture) + " sa", "gri", true) };
                 }).ToList();
-                istatistikler.Children.Add(Ui.Kart(Ui.Tablo(new[]
+                govde.Children.Add(Ui.Kart(Ui.Tablo(new[]
                 {
                     new TabloSutunu("UATF", false, "Auto"),
                     new TabloSutunu("Üretici / atık", false, "2*", 160),
@@ -214,17 +214,17 @@ public static class MotatSayfasi
                     new TabloSutunu("MoTAT'a girilecek kg", true, "Auto"),
                     new TabloSutunu(""),
                     new TabloSutunu("Süre", false, "Auto"),
-                }, onayRaw, emptyText: "Tesis onayı bekleyen e-UATF yok.", hover: true), "MoTAT'ta tesis kabulü bekleyen formlar"));
-                istatistikler.Children.Add(Ui.Ipucu("Kantar kabul ağırlığını MoTAT'ta ilgili formun tesis kabul miktarına girin; ardından listeyi yeniden indirip içe aktarın. 48 saati geçenler kırmızıdır."));
+                }, onaySatirlari, emptyText: "Tesis onayı bekleyen e-UATF yok.", hover: true), "MoTAT'ta tesis kabulü bekleyen formlar"));
+                govde.Children.Add(Ui.Ipucu("Kantar kabul ağırlığını MoTAT'ta ilgili formun tesis kabul miktarına girin; ardından listeyi yeniden indirip içe aktarın. 48 saati geçenler kırmızıdır."));
                 break;
 
             default:
-                var eslestiRaw = app.Listele("uatf_kayit", donem + new Kosul { ["mutabakat_durum"] = new[] { "eslesti", "aciklamali_kapandi" } }, "duzenleme_zamani DESC", limit: 300).Select(u => new object[]
+                var eslesenSatirlar = app.Listele("uatf_kayit", donem + new Kosul { ["mutabakat_durum"] = new[] { "eslesti", "aciklamali_kapandi" } }, "duzenleme_zamani DESC", limit: 300).Select(u => new object[]
                 {
                     MotatUatfHucresi(u), MotatUreticiHucresi(app, u), MotatTartimHucresi(app, u), KgYazi(u["beyan_kg"]), KgYazi(u["kantar_kg"]), "%" + Tr.SayiKisa(u.Ondalik("fark_orani"), 2),
                     u.Bos("aciklama") ? Ui.SecimRozeti(app, "uatf_kayit", "mutabakat_durum", u["mutabakat_durum"]) : Ui.Dikey(2, Ui.SecimRozeti(app, "uatf_kayit", "mutabakat_durum", u["mutabakat_durum"]), Ui.Yazi(Tr.Kisalt(u.Metin("aciklama"), 60), true, 11.5, italic: true)),
                 }).ToList();
-                istatistikler.Children.Add(Ui.Kart(Ui.Tablo(new[]
+                govde.Children.Add(Ui.Kart(Ui.Tablo(new[]
                 {
                     new TabloSutunu("UATF", false, "Auto"),
                     new TabloSutunu("Üretici / atık", false, "2*", 160),
@@ -233,18 +233,18 @@ public static class MotatSayfasi
                     new TabloSutunu("Kantar kg", true, "Auto"),
                     new TabloSutunu("Fark", true, "Auto"),
                     new TabloSutunu("Durum", false, "1.5*", 150),
-                }, eslestiRaw, emptyText: "Bu dönemde eşleşen e-UATF yok.", hover: true), "Eşleşen formlar"));
+                }, eslesenSatirlar, emptyText: "Bu dönemde eşleşen e-UATF yok.", hover: true), "Eşleşen formlar"));
                 break;
         }
 
-        istatistikler.Children.Add(Ui.Ipucu("Eşleştirme kuralı: önce UATF no; tutmazsa aynı plaka, aynı atık kodu, ±1 gün ve aynı üretici koşullarıyla tek aday kalem önerilir. Kantar ağırlığı olarak kalemin kabul kg'ı (kesinti sonrası) kullanılır. Bu ekran MoTAT'a veri göndermez; MoTAT dışa aktarım dosyasıyla çalışan bir takip ve mutabakat listesidir."));
+        govde.Children.Add(Ui.Ipucu("Eşleştirme kuralı: önce UATF no; tutmazsa aynı plaka, aynı atık kodu, ±1 gün ve aynı üretici koşullarıyla tek aday kalem önerilir. Kantar ağırlığı olarak kalemin kabul kg'ı (kesinti sonrası) kullanılır. Bu ekran MoTAT'a veri göndermez; MoTAT dışa aktarım dosyasıyla çalışan bir takip ve mutabakat listesidir."));
 
-        var dogrudanKapat = Ui.Buton("Excel / CSV indir", "hayalet", "indir", () => DisaAktarListe(app, donem, bas, bit));
+        var indir = Ui.Buton("Excel / CSV indir", "hayalet", "indir", () => DisaAktarListe(app, donem, bas, bit));
 
-        var dil = new SayfaIcerigi(istatistikler);
-        dil.Aksiyonlar.Add(dogrudanKapat);
-        dil.Aksiyonlar.Add(Ui.Buton("e-UATF kayıtları", "hayalet", "liste", () => CY.Arayuz.Gezgin.Liste("uatf_kayit")));
-        return dil;
+        var icerik = new SayfaIcerigi(govde);
+        icerik.Aksiyonlar.Add(indir);
+        icerik.Aksiyonlar.Add(Ui.Buton("e-UATF kayıtları", "hayalet", "liste", () => CY.Arayuz.Gezgin.Liste("uatf_kayit")));
+        return icerik;
     }
 
     /// <summary>Tartımı olmadan içe aktarılan e-UATF'yi kantar kaleminin uatf_no alanına kopyalar.</summary>
@@ -421,7 +421,7 @@ public static class MotatSayfasi
                 // Units are normalised by prefix: "ton…" becomes ton, anything starting with "l"
                 // becomes litre, "adet…" becomes adet, and everything else, including empty,
                 // becomes kg.
-                string id = birim.StartsWith("ton", StringComparison.Ordinal) ? "ton" : birim.StartsWith('l') ? "litre" : birim.StartsWith("adet", StringComparison.Ordinal) ? "adet" : "kg";
+                string birimKodu = birim.StartsWith("ton", StringComparison.Ordinal) ? "ton" : birim.StartsWith('l') ? "litre" : birim.StartsWith("adet", StringComparison.Ordinal) ? "adet" : "kg";
                 string durum = Tr.TrKucuk(Deger("motat_durum", s));
                 // Status text is tested in order, so a status containing both "iptal" and "onay"
                 // counts as cancelled. Unrecognised text becomes "olusturuldu".
@@ -437,7 +437,7 @@ public static class MotatSayfasi
                     ["plaka"] = Deger("plaka", s).Length > 0 ? Deger("plaka", s) : null,
                     ["atik_kodu_id"] = atikId,
                     ["beyan_miktar"] = Atd.Sayi(Deger("beyan_miktar", s)),
-                    ["birim"] = id,
+                    ["birim"] = birimKodu,
                     ["tesis_kabul_kg"] = Atd.Sayi(Deger("tesis_kabul_kg", s)),
                     ["motat_durum"] = motatDurum,
                     ["kaynak"] = "excel_ice_aktarim",
