@@ -157,19 +157,19 @@ public static class SeferPanosuSayfasi
             var grup = sutunlar[aid]; var arac = aid != 0 ? app.Bul("arac", aid) : null;
             // Summed in kg and shown in tonnes; for example 2500 kg plus 1800 kg shows as 4.3 t.
             var toplamKg = grup.Sum(s => s.Ondalik("tahmini_kg"));
-            aracKartlari.Add(Ui.Kart(Ui.Dikey(0, grup.Select(s => (System.Windows.UIElement)SeferKarti(s, false)).ToArray()),
+            aracKartlari.Add(Ui.Kart(Ui.Dikey(0, grup.Select(s => SeferKarti(s, false)).ToArray()),
                 (arac?.Metin("plaka") ?? "Araçsız") + " · " + grup.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) + " sefer"
                 + (toplamKg > 0 ? " · " + Tr.SayiKisa(toplamKg / 1000, 1) + " t" : string.Empty)));
         }
         // All four counts read the same day's list, which already excludes cancelled trips and is
         // limited to 200 rows.
-        int SayisI(System.Func<Kayit, bool> f) => gunun.Count(f);
+        int Sayisi(System.Func<Kayit, bool> f) => gunun.Count(f);
         govde.Children.Add(Ui.DengeliIzgara(new[]
         {
-            Ui.Istatistik("Planlandı", SayisI(s => s.Metin("durum") == "planlandi").ToString(System.Globalization.CultureInfo.InvariantCulture), "takvim", "mavi"),
-            Ui.Istatistik("Yolda / yüklendi", SayisI(s => s.Metin("durum") is "yolda" or "yuklendi").ToString(System.Globalization.CultureInfo.InvariantCulture), "arac", "turuncu"),
-            Ui.Istatistik("Tesise ulaştı", SayisI(s => s.Metin("durum") == "tesise_ulasti").ToString(System.Globalization.CultureInfo.InvariantCulture), "terazi", "turkuaz"),
-            Ui.Istatistik("Tamamlandı", SayisI(s => s.Metin("durum") == "tamamlandi").ToString(System.Globalization.CultureInfo.InvariantCulture), "onay", "yesil")
+            Ui.Istatistik("Planlandı", Sayisi(s => s.Metin("durum") == "planlandi").ToString(System.Globalization.CultureInfo.InvariantCulture), "takvim", "mavi"),
+            Ui.Istatistik("Yolda / yüklendi", Sayisi(s => s.Metin("durum") is "yolda" or "yuklendi").ToString(System.Globalization.CultureInfo.InvariantCulture), "arac", "turuncu"),
+            Ui.Istatistik("Tesise ulaştı", Sayisi(s => s.Metin("durum") == "tesise_ulasti").ToString(System.Globalization.CultureInfo.InvariantCulture), "terazi", "turkuaz"),
+            Ui.Istatistik("Tamamlandı", Sayisi(s => s.Metin("durum") == "tamamlandi").ToString(System.Globalization.CultureInfo.InvariantCulture), "onay", "yesil")
         }, 4, 16, 200));
         // En çok 2 sütun, sütun en az 300 px.
         System.Windows.UIElement pano = aracKartlari.Count > 0
@@ -177,7 +177,7 @@ public static class SeferPanosuSayfasi
             : Ui.Kart(Ui.Bos(Tr.TarihBicim(tarih) + " için planlanmış sefer yok.", "takvim"));
         // Sütunlar üstten hizalı, kendi yüksekliklerinde kalır.
         talepKarti.VerticalAlignment = VerticalAlignment.Top;
-        if (pano is FrameworkElement _pe) _pe.VerticalAlignment = VerticalAlignment.Top;
+        if (pano is FrameworkElement panoOge) panoOge.VerticalAlignment = VerticalAlignment.Top;
         govde.Children.Add(Ui.Kolonlar(16, ((System.Windows.UIElement)talepKarti, 1), (pano, 2)));
         govde.Children.Add(Ui.Ipucu("Atamada sefer kuralları çalışır: tehlikeli atıkta aracın lisansı \"tehlikeli / her ikisi\" ve ADR uygun olmalı, geçerli ADR uygunluk ve atık taşıma lisansı bulunmalı, şoförün SRC5 ve psikoteknik belgeleri sefer tarihinde geçerli olmalı; tahmini yük araç kapasitesini aşamaz. Süresi dolmuş araç belgesi (sigorta, muayene…) atamayı engeller. \"Tesise ulaştı\" seferler kantar ekranına düşer."));
         var icerik = new SayfaIcerigi(govde, null) { AltBaslik = Tr.TarihUzun(tarih) };
@@ -202,9 +202,9 @@ public static class SeferPanosuSayfasi
                 + (s.Bos("zaman_araligi") ? string.Empty : " · " + s.Metin("zaman_araligi")), false, 12, false, true));
             if (atik is not null)
             {
-                var atıkYazi = Ui.Yazi(atik.Metin("kod") + " " + Tr.Kisalt(atik.Metin("ad"), 40), false, 12, false, false);
-                yig.Children.Add(atik.Bos("tehlikeli_mi") ? atıkYazi
-                    : Ui.Yatay(6, atıkYazi, Ui.Rozet("tehlikeli", "kirmizi", true)));
+                var atikYazi = Ui.Yazi(atik.Metin("kod") + " " + Tr.Kisalt(atik.Metin("ad"), 40), false, 12, false, false);
+                yig.Children.Add(atik.Bos("tehlikeli_mi") ? atikYazi
+                    : Ui.Yatay(6, atikYazi, Ui.Rozet("tehlikeli", "kirmizi", true)));
             }
             yig.Children.Add(Ui.Yazi((s.Bos("tahmini_kg") ? string.Empty : Atd.Kg(s.Ondalik("tahmini_kg")) + " · ")
                 + app.Goster("sefer", "ambalaj_tipi", s["ambalaj_tipi"]) + " · " + arac
@@ -260,7 +260,7 @@ public static class SeferPanosuSayfasi
                 // Copied to a local so the callback writes the status that was current when the
                 // card was built.
                 var yeni = sonraki.Yeni;
-                System.Action duzenleAc = () => Islem(s, () =>
+                System.Action ilerlet = () => Islem(s, () =>
                 {
                     // Boş girdiler kayda yazılmaz.
                     var bilgi = new Kayit { ["durum"] = yeni };
@@ -274,9 +274,9 @@ public static class SeferPanosuSayfasi
                     app.Kaydet("sefer", bilgi, sid);
                     app.Bildir("basari", s.Metin("sefer_no") + ": " + app.Goster("sefer", "durum", yeni) + ".");
                 });
-                var duzenle = Ui.Buton(sonraki.Etiket, "ana", "ileri", duzenleAc);
-                duzenle.VerticalAlignment = VerticalAlignment.Bottom;
-                satirGirdi.Children.Add(duzenle);
+                var ilerletButonu = Ui.Buton(sonraki.Etiket, "ana", "ileri", ilerlet);
+                ilerletButonu.VerticalAlignment = VerticalAlignment.Bottom;
+                satirGirdi.Children.Add(ilerletButonu);
                 yig.Children.Add(satirGirdi);
             }
             // Tehlikeli atıkta sol kenarda kırmızı şerit.
