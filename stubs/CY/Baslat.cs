@@ -1,5 +1,5 @@
 // Stand-in for the CY framework (CY.Arayuz): program start and its modes (--demo, --test, --ekran,
-// window). The headless modes touch no WPF type. Written from shared/DESIGN.md; not the original framework.
+// window). The headless modes touch no WPF type. Written from the call sites in src/; not the original framework.
 using System.Runtime.CompilerServices;
 using CY.Veri;
 

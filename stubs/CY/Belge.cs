@@ -1,5 +1,5 @@
 // Stand-in for the CY framework (CY.Belge): printed documents as one HTML page.
-// Written from the call sites in src/ (see shared/cy-api.md and shared/DESIGN.md); not the original framework.
+// Written from the call sites in src/; not the original framework.
 using System.Text;
 using System.Text.RegularExpressions;
 

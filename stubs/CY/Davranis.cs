@@ -1,5 +1,5 @@
 // Stand-in for the CY framework (CY.Veri): the registry that stores what a sector registers.
-// Written from the call sites in src/ (see shared/cy-api.md); not the original framework.
+// Written from the call sites in src/; not the original framework.
 using CY.Arayuz;
 using CY.Belge;
 

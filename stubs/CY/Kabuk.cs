@@ -1,6 +1,6 @@
 // Stand-in for the CY framework (CY.Arayuz): the plain WPF shell (Windows only; WPF cannot run here).
 // First run, sign-in, main window (dashboard, pages, reports, lists), list, record and form windows.
-// Its data comes from Kayitlar, which runs without WPF. Written from shared/DESIGN.md; not the original framework.
+// Its data comes from Kayitlar, which runs without WPF. Written from the call sites in src/; not the original framework.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;

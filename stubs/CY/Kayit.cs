@@ -1,5 +1,5 @@
 // Stand-in for the CY framework (CY.Veri): records, filters, errors, save options and value conversion.
-// Written from the call sites in src/ (see shared/cy-api.md); not the original framework.
+// Written from the call sites in src/; not the original framework.
 using System.Collections;
 using System.Globalization;
 

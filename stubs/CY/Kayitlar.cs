@@ -1,5 +1,5 @@
 // Stand-in for the CY framework (CY.Arayuz): the non-WPF part of the shell's list, record view and
-// form windows, so that it runs in tests. Written from shared/DESIGN.md; not the original framework.
+// form windows, so that it runs in tests. Written from the call sites in src/; not the original framework.
 using System.Text.RegularExpressions;
 using CY.Veri;
 

@@ -1,5 +1,5 @@
 // Stand-in for the CY framework (CY.Veri): Turkish formats, the clock, seeded demo values and branding.
-// Written from the call sites in src/ (see shared/cy-api.md); not the original framework.
+// Written from the call sites in src/; not the original framework.
 using System.Globalization;
 using System.Text.RegularExpressions;
 

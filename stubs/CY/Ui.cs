@@ -1,6 +1,6 @@
 // Stand-in for the CY framework (CY.Arayuz): the control factory and field controls as plain WPF.
 // WPF cannot run off Windows; nothing that the headless modes or the tests touch uses these types.
-// Written from the call sites in src/ (see shared/cy-api.md); not the original framework.
+// Written from the call sites in src/; not the original framework.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;

@@ -1,6 +1,6 @@
 // Stand-in for the CY framework (CY.Veri): the application object handed to every hook, with the
 // record save/delete/list logic, settings, users, the audit log and notifications, over SQLite.
-// Written from the call sites in src/ and shared/DESIGN.md; not the original framework.
+// Written from the call sites in src/; not the original framework.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;

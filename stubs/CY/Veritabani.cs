@@ -1,5 +1,5 @@
 // Stand-in for the CY framework (CY.Veri): raw database access over SQLite (Microsoft.Data.Sqlite).
-// Written from the call sites in src/ (see shared/cy-api.md); not the original framework.
+// Written from the call sites in src/; not the original framework.
 using System.Text;
 using Microsoft.Data.Sqlite;
 
