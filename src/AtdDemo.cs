@@ -632,7 +632,7 @@ public static class AtdDemo
                 string saat = $"{Math.Min(16, sira):00}:{Demo.Sayi(0, 50):00}";
                 sira++;
                 var kalemler = new List<Kayit>();
-                bool adrTane = false;
+                bool tehlikeliKalemVar = false;
                 foreach (KalemTanim kal in k.Kalemler)
                 {
                     var kalem = new Kayit
@@ -643,7 +643,7 @@ public static class AtdDemo
                     if (kal.Pay != null) kalem["pay_orani"] = kal.Pay;
                     if (kal.Kod.Contains('*'))
                     {
-                        adrTane = true;
+                        tehlikeliKalemVar = true;
                         // The number is incremented before use, so the first form issued is 4501.
                         // The same counter also supplies the numbers for the late form and today's
                         // in-transit form, which keeps them all unique.
@@ -685,7 +685,7 @@ public static class AtdDemo
                     kayitEk["onay_aciklamasi"] = "Üretici e-UATF'yi araç yola çıktıktan sonra düzenleyecek; mutabakatta takip edilecek";
                 }
                 long tartimId = Giris(d, g, saat, d.Cari[k.Cari], plaka, kalemler, net, kayitEk);
-                if (adrTane)
+                if (tehlikeliKalemVar)
                 {
                     if (gecUatf)
                     {
