@@ -620,9 +620,9 @@ public static class AtdDemo
                 // The municipality and the print shop get no completed intake today, because Bugun
                 // records their trucks as still waiting for the second weighing.
                 if (fark == 0 && k.Cari is "belediye" or "matbaa") continue;
-                // gelisler counts visits per source index rather than per partner, so the two "gebze"
-                // and two "servis" sources each keep their own sequence. The special cases further
-                // down test these per-source counts.
+                // gelisler counts visits per source index rather than per partner, so the two
+                // "gebze" and two "servis" sources each keep their own sequence. The special cases
+                // further down test these per-source counts.
                 gelisler[i] = (gelisler.TryGetValue(i, out int onceki) ? onceki : 0) + 1;
                 int sayi = gelisler[i];
                 long net = Demo.Sayi(k.Min, k.Max);
